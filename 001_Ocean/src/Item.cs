@@ -5,6 +5,7 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using Ocean.Core;
+using Path = System.IO.Path;
 
 namespace Ocean
 {
