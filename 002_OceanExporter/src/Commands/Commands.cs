@@ -11,9 +11,6 @@ using Rhino.DocObjects.Tables;
 
 using Ocean;
 using Ocean.Core;
-using Ocean.Parsers;
-
-using OceanCommon.Mesh;
 
 using OceanExporter.v2;
 

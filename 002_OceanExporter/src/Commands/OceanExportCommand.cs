@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Ocean;
-using Ocean.Add;
 using Ocean.Core;
 using OceanExporter;
 using OceanExporter.v2;
@@ -14,6 +13,8 @@ using Rhino.DocObjects;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
+using ExportFormat = OceanExporter.v2.ExportFormat;
+using Path = System.IO.Path;
 
 namespace OceanExporter.Commands
 {

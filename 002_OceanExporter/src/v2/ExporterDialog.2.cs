@@ -9,9 +9,7 @@ using Rhino.DocObjects.Tables;
 
 using Ocean;
 using Ocean.Core;
-using Ocean.Parsers;
 
-using OceanCommon.Mesh;
 #endregion
 namespace OceanExporter.v2
 {
