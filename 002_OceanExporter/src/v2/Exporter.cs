@@ -1547,9 +1547,9 @@ namespace OceanExporter.v2 {
                 lightElement.SetAttribute("name", "emitter");
 
                 // Check if an update is needed
-                if (lightElement.GetAttribute("name") == "softcone") {
-                    XmlElement tanfullNode = lightElement.SelectSingleNode("uniform/[@name='tanfull']") as XmlElement;
-                    XmlElement tanfalloffNode = lightElement.SelectSingleNode("uniform/[@name='tanfalloff']") as XmlElement;
+                if (lightElement.GetAttribute("type") == "softcone") {
+                    XmlElement tanfullNode = lightElement.SelectSingleNode("scalarshader[@name='tanfull']") as XmlElement;
+                    XmlElement tanfalloffNode = lightElement.SelectSingleNode("scalarshader[@name='tanfalloff']") as XmlElement;
 
                     if (tanfullNode != null && tanfalloffNode != null) {
                         // Tangents of the half-angles: the hot spot fraction times the spot angle
