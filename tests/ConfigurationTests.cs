@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Xml;
+using OceanExporter;
 using OceanExporter.v2;
 using Xunit;
 
@@ -13,17 +14,18 @@ namespace Ocean.Tests
         [Fact]
         public void PresetsAreSavedFoundListedAndRemoved()
         {
-            // The presets live in the plug-in's settings.
+            // The presets live in the plug-in's settings; the test starts with none.
             _ = SceneFixture.LoadResult;
-            var preset = ExportConfigurationManager.DefaultConfiguration.Clone("Mine");
-            preset.InstrumentFixedGain = true;
-            preset.Filter.EmbedImages = true;
-            preset.Ruleset.ApplyRule(Rule(ExportType.Light, ExportFormat.Binary, "lights"));
+            OceanExporterPlugin.Instance.Settings.SetString("ocean-custom-configurations", "");
+            var mine = ExportConfigurationManager.DefaultConfiguration.Clone("Mine");
+            mine.Filter.EmbedImages = true;
+            mine.Ruleset.ApplyRule(Rule(ExportType.Light, ExportFormat.Binary, "lights"));
 
-            Assert.True(ExportConfigurationManager.SaveConfiguration(preset));
-            var names = ExportConfigurationManager.Configurations.Select(c => c.Name).ToList();
-            Assert.Equal(new[] { "Default", "AllXml", "AllBinary" }, names.Take(3));
-            Assert.Contains("Mine", names);
+            Assert.True(ExportConfigurationManager.SaveConfiguration(mine));
+            Assert.True(ExportConfigurationManager.SaveConfiguration(new ExportConfiguration { Name = "Other" }));
+            mine.InstrumentFixedGain = true;
+            Assert.True(ExportConfigurationManager.SaveConfiguration(mine));
+            Assert.Equal(new[] { "Default", "AllXml", "AllBinary", "Mine", "Other" }, ExportConfigurationManager.Configurations.Select(c => c.Name));
             var found = ExportConfigurationManager.FindConfiguration("Mine");
             Assert.True(found.InstrumentFixedGain);
             Assert.True(found.Filter.EmbedImages);
@@ -35,6 +37,7 @@ namespace Ocean.Tests
             Assert.True(ExportConfigurationManager.RemoveConfiguration("Mine"));
             Assert.False(ExportConfigurationManager.RemoveConfiguration("Mine"));
             Assert.Null(ExportConfigurationManager.FindConfiguration("Mine"));
+            Assert.Equal("Other", ExportConfigurationManager.Configurations.Last().Name);
         }
 
         [Fact]

@@ -169,10 +169,10 @@ namespace OceanExporter.v2
         {
             string configStr = null;
             OceanExporterPlugin.Instance.Settings.TryGetString(PluginConfigurationsKey, out configStr);
-            // Nothing stored, or only whitespace, gives an empty document, so a first run has no
-            // user presets rather than an error.
+            // The presets are kept under one root element. Nothing stored, or only whitespace,
+            // gives that root alone, so a first run has no user presets rather than an error.
             if (string.IsNullOrWhiteSpace(configStr))
-                return new XmlDocument();
+                configStr = "<configurations/>";
             var doc = new XmlDocument();
             // LoadXml throws on malformed stored text; that exception is not caught here.
             doc.LoadXml(configStr);
@@ -189,7 +189,7 @@ namespace OceanExporter.v2
 
         private static XmlElement FindConfigurationElement(XmlDocument doc, string name)
         {
-            foreach (var node in doc.SelectNodes("configuration"))
+            foreach (var node in doc.DocumentElement.SelectNodes("configuration"))
             {
                 // The match is an exact, case-sensitive comparison, so "default" and "Default"
                 // name different presets. The first matching element wins.
@@ -266,11 +266,11 @@ namespace OceanExporter.v2
             var existingElement = FindConfigurationElement(doc, config.Name);
             // Replacing in place keeps the preset's position among the stored presets.
             if (existingElement != null)
-                doc.ReplaceChild(config.ToXml(doc), existingElement);
+                doc.DocumentElement.ReplaceChild(config.ToXml(doc), existingElement);
             else
             {
                 var elem = config.ToXml(doc);
-                doc.AppendChild(elem);
+                doc.DocumentElement.AppendChild(elem);
             }
             WriteConfigurations(doc);
             return true;
@@ -287,7 +287,7 @@ namespace OceanExporter.v2
             // either case settings are left untouched.
             if (existingElement == null)
                 return false;
-            doc.RemoveChild(existingElement);
+            doc.DocumentElement.RemoveChild(existingElement);
             WriteConfigurations(doc);
             return true;
         }
@@ -320,7 +320,7 @@ namespace OceanExporter.v2
                 yield return AllXmlConfiguration;
                 yield return AllBinaryConfiguration;
                 var doc = ReadConfigurations();
-                var nodes = doc.SelectNodes("configuration");
+                var nodes = doc.DocumentElement.SelectNodes("configuration");
                 foreach (var node in nodes)
                 {
                     // A node that is not a "configuration" element yields null and is skipped
