@@ -11,7 +11,7 @@ namespace Rhino.Commands
     public enum RunMode { Interactive = 0, Scripted = 1 }
 
     [Flags]
-    public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4 }
+    public enum Style { None = 0, ScriptRunner = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CommandStyleAttribute : Attribute

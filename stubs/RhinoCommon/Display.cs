@@ -38,15 +38,15 @@ namespace Rhino.Display
         }
 
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; set; }
-        public Size Size { get; set; }
+        public string Name { get; }
+        public Size Size { get; }
         public double FrustumAspect => (double)Size.Width / Size.Height;
         public bool IsPerspectiveProjection { get; }
         public bool IsParallelProjection => !IsPerspectiveProjection;
         public Point3d CameraLocation { get; private set; }
         public Point3d CameraTarget { get; private set; }
         public Vector3d CameraDirection => CameraTarget - CameraLocation;
-        public Vector3d CameraUp { get; set; } = Vector3d.ZAxis;
+        public Vector3d CameraUp { get; private set; } = Vector3d.ZAxis;
         public double Camera35mmLensLength { get; set; } = 50;
 
         /// <summary>Keeps the up direction, unless the camera now looks along it.</summary>

@@ -43,11 +43,11 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
+        None = 0, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
         InstanceReference = 0x1000, SubD = 0x40000, BrepLoop = 0x80000, Extrusion = 0x40000000
     }
 
-    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
+    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1 }
 
     public class ObjectAttributes
     {
@@ -78,7 +78,8 @@ namespace Rhino.DocObjects
         public ObjectType ObjectType { get; }
         public string Name => Attributes.Name;
         public bool IsHidden { get; internal set; }
-        public bool IsDeleted { get; internal set; }
+        /// <summary>Nothing is deleted in this stand-in.</summary>
+        public bool IsDeleted => false;
         /// <summary>Shown: neither hidden nor on a hidden layer.</summary>
         public bool Visible => !IsHidden && (Document.Layers[Attributes.LayerIndex]?.IsVisible ?? true);
         public RenderMaterial RenderMaterial { get; set; }
@@ -126,7 +127,7 @@ namespace Rhino.DocObjects
             return null;
         }
 
-        public uint MemoryEstimate() => Geometry is Mesh mesh ? (uint)(4 * (mesh.Vertices.Count * 8 + mesh.Faces.Count * 4)) : 0u;
+        public uint MemoryEstimate() => Geometry is Mesh mesh ? (uint)(4 * (mesh.Vertices.Count * 8 + mesh.Faces.Count() * 4)) : 0u;
     }
 
     public class InstanceObject : RhinoObject
@@ -154,7 +155,8 @@ namespace Rhino.DocObjects
         public int Index { get; internal set; } = -1;
         public int SortIndex { get; internal set; } = -1;
         public bool IsVisible { get; set; } = true;
-        public bool IsDeleted { get; internal set; }
+        /// <summary>Nothing is deleted in this stand-in.</summary>
+        public bool IsDeleted => false;
         /// <summary>The material that objects taking their layer's material get.</summary>
         public int RenderMaterialIndex { get; set; } = -1;
         public RenderMaterial RenderMaterial { get; set; }
@@ -172,16 +174,14 @@ namespace Rhino.DocObjects
     {
         readonly RhinoObject[] objects;
 
-        internal InstanceDefinition(string name, int index, RhinoObject[] objects)
+        internal InstanceDefinition(string name, RhinoObject[] objects)
         {
             Name = name;
-            Index = index;
             this.objects = objects;
         }
 
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; }
-        public int Index { get; }
         public RhinoObject[] GetObjects() => objects.ToArray();
     }
 
@@ -204,7 +204,6 @@ namespace Rhino.DocObjects
         List<Texture> textures = new List<Texture>();
 
         public string Name { get; set; } = "";
-        public int Index { get; internal set; } = -1;
         public Color DiffuseColor { get; set; } = Color.White;
         public Color SpecularColor { get; set; } = Color.White;
         public Color EmissionColor { get; set; } = Color.Black;
@@ -234,7 +233,6 @@ namespace Rhino.DocObjects
         {
             var copy = (Material)MemberwiseClone();
             copy.textures = new List<Texture>(textures);
-            copy.Index = -1;
             return copy;
         }
     }

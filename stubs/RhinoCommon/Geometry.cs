@@ -78,10 +78,6 @@ namespace Rhino.Geometry
         public double M21 => this[2, 1];
         public double M22 => this[2, 2];
         public double M23 => this[2, 3];
-        public double M30 => this[3, 0];
-        public double M31 => this[3, 1];
-        public double M32 => this[3, 2];
-        public double M33 => this[3, 3];
 
         public static Transform Identity => new Transform(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
@@ -137,7 +133,7 @@ namespace Rhino.Geometry
             t.M10 * v.X + t.M11 * v.Y + t.M12 * v.Z,
             t.M20 * v.X + t.M21 * v.Y + t.M22 * v.Z);
 
-        public static Point3d operator *(Transform t, Point3d p) => new Point3d(0, 0, 0) + (t * (Vector3d)p) + new Vector3d(t.M03, t.M13, t.M23);
+        public static Point3d operator *(Transform t, Point3d p) => Point3d.Origin + t * (Vector3d)p + new Vector3d(t.M03, t.M13, t.M23);
 
         public bool Equals(Transform other)
         {
@@ -175,7 +171,7 @@ namespace Rhino.Geometry
         public double Height { get; set; }
     }
 
-    public enum ComponentIndexType { InvalidType = 0, BrepFace = 4, MeshFace = 33 }
+    public enum ComponentIndexType { InvalidType = 0 }
 
     public struct ComponentIndex
     {
@@ -185,7 +181,7 @@ namespace Rhino.Geometry
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
     }
 
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+    public enum MeshType { Default = 0, Render = 1 }
 
     public abstract class GeometryBase
     {
@@ -314,7 +310,7 @@ namespace Rhino.Geometry
 
         public int Count => Values.Count / width;
         public float[] ToFloatArray() => Values.ToArray();
-        public void Clear() => Values.Clear();
+        internal void Clear() => Values.Clear();
         internal void AddRange(IEnumerable<float> values) => Values.AddRange(values);
 
         internal int AddTuple(params double[] tuple)
@@ -368,15 +364,12 @@ namespace Rhino.Geometry
         public int C { get; }
         public int D { get; }
         public bool IsTriangle => C == D;
-        public bool IsQuad => C != D;
     }
 
     public class MeshFaceList : IEnumerable<MeshFace>
     {
         List<MeshFace> faces = new List<MeshFace>();
 
-        public int Count => faces.Count;
-        public MeshFace this[int index] => faces[index];
         public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(vertex1, vertex2, vertex3, vertex3);
 
         public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4)

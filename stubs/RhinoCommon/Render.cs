@@ -50,20 +50,13 @@ namespace Rhino.Render
 
     public abstract class RenderContent
     {
-        readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         readonly Dictionary<string, RenderContent> children = new Dictionary<string, RenderContent>();
 
         public string Name { get; set; } = "";
         public FieldDictionary Fields { get; } = new FieldDictionary();
 
-        /// <summary>Null for a parameter that was never set.</summary>
-        public object GetParameter(string parameterName) => parameters.TryGetValue(parameterName, out var value) ? value : null;
-
-        public bool SetParameter(string parameterName, object value)
-        {
-            parameters[parameterName] = value;
-            return true;
-        }
+        /// <summary>Null: contents made in this stand-in carry no parameters.</summary>
+        public object GetParameter(string parameterName) => null;
 
         public RenderContent FindChild(string childSlotName) => children.TryGetValue(childSlotName, out var child) ? child : null;
 

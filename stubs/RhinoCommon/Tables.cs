@@ -17,7 +17,7 @@ namespace Rhino.DocObjects.Tables
         internal readonly List<T> Items = new List<T>();
         public int Count => Items.Count;
         public T this[int index] => index >= 0 && index < Items.Count ? Items[index] : null;
-        public virtual IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -42,9 +42,8 @@ namespace Rhino.DocObjects.Tables
     {
         public int Add(Material material)
         {
-            material.Index = Items.Count;
             Items.Add(material);
-            return material.Index;
+            return Items.Count - 1;
         }
     }
 
@@ -56,15 +55,15 @@ namespace Rhino.DocObjects.Tables
 
         internal ObjectTable(RhinoDoc document) { this.document = document; }
 
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes = null) => Add(new RhinoObject(document, mesh.DuplicateMesh(), attributes, ObjectType.Mesh));
+        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes = null) => Add(Create(mesh.DuplicateMesh(), attributes));
 
         /// <summary>A sphere is added as a brep, as Rhino does.</summary>
-        public Guid AddSphere(Sphere sphere, ObjectAttributes attributes = null) => Add(new RhinoObject(document, Brep.CreateFromSphere(sphere), attributes, ObjectType.Brep));
+        public Guid AddSphere(Sphere sphere, ObjectAttributes attributes = null) => Add(Create(Brep.CreateFromSphere(sphere), attributes));
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes = null)
         {
             var definition = document.InstanceDefinitions[instanceDefinitionIndex];
-            return definition == null ? Guid.Empty : Add(new InstanceObject(document, new InstanceReferenceGeometry(definition.Id, instanceXform), attributes));
+            return definition == null ? Guid.Empty : Add(Create(new InstanceReferenceGeometry(definition.Id, instanceXform), attributes));
         }
 
         internal Guid Add(RhinoObject rhinoObject)
@@ -88,9 +87,7 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id);
 
         public bool Hide(Guid objectId, bool ignoreLayerMode) => Set(objectId, o => o.IsHidden = true);
-        public bool Show(Guid objectId, bool ignoreLayerMode) => Set(objectId, o => o.IsHidden = false);
         public bool Select(Guid objectId) => Set(objectId, o => o.Select(true));
-        public bool Delete(Guid objectId, bool quiet) => Set(objectId, o => o.IsDeleted = true);
 
         bool Set(Guid id, Action<RhinoObject> change)
         {
@@ -105,8 +102,8 @@ namespace Rhino.DocObjects.Tables
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
             this.Where(o => o.IsSelected(false) != 0 && (includeLights || !(o is LightObject)));
 
-        /// <summary>The document's objects, neither deleted nor inside an instance definition.</summary>
-        public IEnumerator<RhinoObject> GetEnumerator() => objects.Where(o => !o.IsDeleted && !o.Attributes.IsInstanceDefinitionObject).GetEnumerator();
+        /// <summary>The document's objects, not those inside instance definitions.</summary>
+        public IEnumerator<RhinoObject> GetEnumerator() => objects.Where(o => !o.Attributes.IsInstanceDefinitionObject).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -129,7 +126,7 @@ namespace Rhino.DocObjects.Tables
                 document.Objects.Add(rhinoObject);
                 return rhinoObject;
             }).ToArray();
-            Items.Add(new InstanceDefinition(name, Items.Count, objects));
+            Items.Add(new InstanceDefinition(name, objects));
             return Items.Count - 1;
         }
 
