@@ -51,7 +51,9 @@ namespace Rhino.Input.Custom
         public int CurrentListOptionIndex { get; internal set; }
         internal string[] ListValues { get; set; }
         internal OptionToggle Toggle { get; set; }
-        internal string Value => Toggle != null ? (Toggle.CurrentValue ? Toggle.OnValue : Toggle.OffValue) : ListValues[CurrentListOptionIndex];
+        /// <summary>The values it can take: a toggle's are its off and on values.</summary>
+        internal string[] Values => Toggle != null ? new[] { Toggle.OffValue, Toggle.OnValue } : ListValues;
+        internal string Value => Values[Toggle != null ? (Toggle.CurrentValue ? 1 : 0) : CurrentListOptionIndex];
     }
 
     public abstract class GetBaseClass
@@ -117,26 +119,21 @@ namespace Rhino.Input.Custom
                 }
                 if (option == null && TakeText(answer))
                     return GetResult.String;
-                Console.Out.WriteLine(option == null ? $"Unknown option: {answer}" : $"Choose {option.EnglishName}=" + string.Join("|", option.ListValues ?? new[] { option.Toggle.OffValue, option.Toggle.OnValue }));
+                Console.Out.WriteLine(option == null ? $"Unknown option: {answer}" : $"Choose {option.EnglishName}=" + string.Join("|", option.Values));
             }
         }
 
         /// <summary>A toggle flips without a value; a list needs one of its values.</summary>
         static bool Choose(CommandLineOption option, string value)
         {
-            if (option.Toggle != null)
-            {
-                if (value == null || string.Equals(value, option.Toggle.OnValue, StringComparison.OrdinalIgnoreCase) || string.Equals(value, option.Toggle.OffValue, StringComparison.OrdinalIgnoreCase))
-                {
-                    option.Toggle.CurrentValue = value == null ? !option.Toggle.CurrentValue : string.Equals(value, option.Toggle.OnValue, StringComparison.OrdinalIgnoreCase);
-                    return true;
-                }
-                return false;
-            }
-            var index = Array.FindIndex(option.ListValues, v => string.Equals(v, value, StringComparison.OrdinalIgnoreCase));
+            var index = value == null && option.Toggle != null ? (option.Toggle.CurrentValue ? 0 : 1)
+                : Array.FindIndex(option.Values, v => string.Equals(v, value, StringComparison.OrdinalIgnoreCase));
             if (index < 0)
                 return false;
-            option.CurrentListOptionIndex = index;
+            if (option.Toggle != null)
+                option.Toggle.CurrentValue = index == 1;
+            else
+                option.CurrentListOptionIndex = index;
             return true;
         }
     }
