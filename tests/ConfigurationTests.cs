@@ -24,10 +24,12 @@ namespace Ocean.Tests
             Assert.True(ExportConfigurationManager.SaveConfiguration(mine));
             Assert.True(ExportConfigurationManager.SaveConfiguration(new ExportConfiguration { Name = "Other" }));
             mine.InstrumentFixedGain = true;
+            mine.PreferSkylight = true;
             Assert.True(ExportConfigurationManager.SaveConfiguration(mine));
             Assert.Equal(new[] { "Default", "AllXml", "AllBinary", "Mine", "Other" }, ExportConfigurationManager.Configurations.Select(c => c.Name));
             var found = ExportConfigurationManager.FindConfiguration("Mine");
             Assert.True(found.InstrumentFixedGain);
+            Assert.True(found.Clone(null).PreferSkylight);
             Assert.True(found.Filter.EmbedImages);
             Assert.Equal("lights", found.Ruleset.FindRule(ExportType.Light).FileSuffix);
             Assert.Same(ExportConfigurationManager.AllXmlConfiguration, ExportConfigurationManager.FindConfiguration("AllXml"));

@@ -102,6 +102,7 @@ namespace OceanExporter.v2
             {
                 Name = !string.IsNullOrWhiteSpace(newName) ? newName : !string.IsNullOrWhiteSpace(Name) ? string.Copy(Name) : null,
                 InstrumentFixedGain = this.InstrumentFixedGain,
+                PreferSkylight = this.PreferSkylight,
                 Schema = this.Schema,
                 Filter = this.Filter.Clone(),
                 Ruleset = this.Ruleset.Clone(),
