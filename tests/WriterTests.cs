@@ -28,6 +28,7 @@ namespace Ocean.Tests
             writer.PopElement();
             writer.PopElement();
             writer.Close();
+            writer.Close();
 
             var document = new XmlDocument();
             document.LoadXml(Encoding.UTF8.GetString(stream.ToArray()));
@@ -46,6 +47,7 @@ namespace Ocean.Tests
             writer.AddAttribute("a", 5);
             writer.AddAttribute("s", "");
             writer.Close();
+            writer.PushElement("late");
 
             Assert.Equal(new byte[] { 0x01, 4, (byte)'r', (byte)'o', (byte)'o', (byte)'t', 0x04, 1, (byte)'a', 0x08, 0, 0, 0, 5, 0x04, 1, (byte)'s', 0x17, 0x03 }, stream.ToArray());
         }

@@ -96,6 +96,7 @@ namespace Ocean.IO
             if (Closed || Streaming || Headless)
                 return;
             PopElement();
+            Closed = true;
             OnAdvance();
         }
 

@@ -55,6 +55,7 @@ namespace Ocean.IO
             }
 
             Writer.Close();
+            Closed = true;
             OnAdvance();
         }
 
