@@ -34,7 +34,7 @@ namespace Ocean.Tests
             Near(0.18f, 0.18f, 0.18f, Simulate("<spectrum type='preset' value='unknown' gain='2'/>"));
             Near(0.18f, 0.18f, 0.18f, Simulate("<spectrum type='other'/>"));
             Assert.Equal(2f, Simulate("<spectrum type='blackbody' temp='6500' gain='2'/>").Length, 3);
-            Near(0f, 0.04415f, 1.057f, Simulate("<spectrum type='cie-xyz' xyz='0 0 1'/>"));
+            Near(0f, 0.0415f, 1.057f, Simulate("<spectrum type='cie-xyz' xyz='0 0 1'/>"));
             var warm = Simulate("<spectrum type='blackbody' temp='2000' gain='1'/>");
             Assert.True(warm.x > warm.z);
             var red = Simulate("<spectrum type='square' min='600e-9' max='700e-9' base='0' top='1'/>");
@@ -63,7 +63,7 @@ namespace Ocean.Tests
             Assert.True(Physics.BlackbodyEnergy(5800, 500e-9) > Physics.BlackbodyEnergy(3000, 500e-9));
             Assert.Equal(0, Physics.BlackbodyEnergy(0, 500e-9));
             Assert.Equal(1.5 + 0.01 / 0.25, Physics.Cauchy(1.5, 0.01, 0.5), 12);
-            Near(0f, 0.04415f, 1.057f, Physics.XYZToRGB(new Vec3f(0f, 0f, 1f)));
+            Near(1f, 1f, 1f, Physics.XYZToRGB(new Vec3f(0.95047f, 1f, 1.08883f)));
         }
     }
 }

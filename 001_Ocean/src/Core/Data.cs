@@ -157,7 +157,7 @@ namespace Ocean.Core
         public static Vec3f XYZToRGB( Vec3f xyz )
         {
             return new Vec3f( Math.Max( 3.2406 * xyz.x - 1.5372 * xyz.y - 0.4986 * xyz.z, 0 ), 
-                Math.Max( -0.9689 * xyz.x + 1.8758 * xyz.y +  0.04415 * xyz.z, 0 ), 
+                Math.Max( -0.9689 * xyz.x + 1.8758 * xyz.y +  0.0415 * xyz.z, 0 ), 
                 Math.Max( 0.0557 * xyz.x - 0.204 * xyz.y +  1.057 * xyz.z, 0 ) );
         }
         
