@@ -23,6 +23,7 @@ namespace Ocean.Tests
             Assert.Equal("a", path.Root.ToString());
             Assert.False(((OceanPath)"a").Parent.IsValid);
             Assert.True(new OceanPath("a|b|c", "|") == path);
+            Assert.Equal("House::Roof::Tiles", new OceanPath("House::Roof::Tiles", "::").String);
             Assert.Equal("a/b/c/d", OceanPath.Concat("a", "b/c", "d").ToString());
         }
 

@@ -97,6 +97,6 @@ namespace Ocean.Core
 
         // Conversion function
 
-        public override string ToString() => Elements.Aggregate((current, next) => current + '/' + next);
+        public override string ToString() => Elements.Aggregate((current, next) => current + Delimiter + next);
     }
 }
