@@ -46,6 +46,7 @@ namespace Ocean.Tests
             Assert.Equal("basespectrum", emitter.GetAttribute("metric"));
             Assert.Equal(new[] { "base", "tanfull" }, emitter.ChildNodes.Cast<XmlElement>().Select(e => e.GetAttribute("name")));
             Assert.Equal("0.5", ((XmlElement)emitter.SelectSingleNode("scalarshader")).GetAttribute("value"));
+            Assert.All(schema.Document.SelectNodes("oceanroot/class").Cast<XmlElement>(), c => Assert.NotNull(schema.CreateNode(document, c.GetAttribute("name"), "n")));
             Assert.Contains("jpeg", schema.SupportedImageExtensions);
             Assert.Contains("tif", schema.SupportedImageExtensions);
             Assert.Same(schema, SchemaManager.FindSchema(new Core.Version { Major = schema.Version.Major, Minor = -1, Patch = -1, Bugfix = -1 }));
