@@ -23,6 +23,10 @@ namespace Ocean.Tests
             Assert.Equal(new[] { 0f, 0f, 1f }, mesh.vertices[0].FloatBuffer);
             Assert.Equal(0.5f, mesh.vertices[1].Length, 5);
             Assert.Equal(new[] { 0, 1, 4, 3 }, new ArraySegment<int>(mesh.faces, 0, 4));
+            Assert.Equal(new[] { 3, 4, 7, 6 }, new ArraySegment<int>(mesh.faces, 8, 4));
+            Assert.Equal(new[] { 538, 539, 2, 1 }, new ArraySegment<int>(mesh.faces, mesh.faces.Length - 4, 4));
+            Assert.Equal(4 * 180 * 2, mesh.faces.Length);
+            Assert.All(mesh.faces, index => Assert.InRange(index, 0, mesh.vertices.Length - 1));
         }
 
         [Fact]

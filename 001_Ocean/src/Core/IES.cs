@@ -230,9 +230,9 @@ namespace Ocean.Core
 
             // Add vertices
             mesh.vertices = new Vec3f[n * ies.vertical_angles.Length];
-            // Each vertex has four index slots, and further quads for the closing seam are added
-            // on top.
-            mesh.faces = new int[4 * ((mesh.vertices.Length) + ies.vertical_angles.Length)];
+            // One quad of four indices joins each column to the next below each vertex but the
+            // top one; the last column joins the first to close the seam.
+            mesh.faces = new int[4 * n * Math.Max(ies.vertical_angles.Length - 1, 0)];
             uint track = 0;
             for(int h=0; h<n; h++)
             {
@@ -322,22 +322,28 @@ namespace Ocean.Core
             }
 
             int face_track = 0;
-            for (face_track=0; face_track<mesh.vertices.Length; face_track++)
+            int quad = 0;
+            for (face_track=0; face_track<mesh.vertices.Length - ies.vertical_angles.Length; face_track++)
             {
-                mesh.faces[face_track * 4 + 0] = face_track;
-                mesh.faces[face_track * 4 + 1] = face_track + 1;
+                // The top vertex of a column starts no quad.
+                if ((face_track + 1) % ies.vertical_angles.Length == 0)
+                    continue;
+                mesh.faces[quad * 4 + 0] = face_track;
+                mesh.faces[quad * 4 + 1] = face_track + 1;
                 // Quads join vertex i to i+1 and to the same pair in the next column, which is
                 // vertical_angles.Length further on.
-                mesh.faces[face_track * 4 + 2] = face_track + ies.vertical_angles.Length + 1;
-                mesh.faces[face_track * 4 + 3] = face_track + ies.vertical_angles.Length;
+                mesh.faces[quad * 4 + 2] = face_track + ies.vertical_angles.Length + 1;
+                mesh.faces[quad * 4 + 3] = face_track + ies.vertical_angles.Length;
+                quad++;
             }
 
-            for (int v=0; v<ies.vertical_angles.Length; v++)
+            // face_track is now the first vertex of the last column, which joins column 0.
+            for (int v=0; v<ies.vertical_angles.Length - 1; v++)
             {
-                mesh.faces[(face_track + v) * 4 + 0] = face_track;
-                mesh.faces[(face_track + v) * 4 + 1] = 0;
-                mesh.faces[(face_track + v) * 4 + 2] = ies.vertical_angles.Length + 1;
-                mesh.faces[(face_track + v) * 4 + 3] = face_track + ies.vertical_angles.Length;
+                mesh.faces[(quad + v) * 4 + 0] = face_track + v;
+                mesh.faces[(quad + v) * 4 + 1] = face_track + v + 1;
+                mesh.faces[(quad + v) * 4 + 2] = v + 1;
+                mesh.faces[(quad + v) * 4 + 3] = v;
             }
 
             return mesh;
