@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Ocean.Core;
 using Xunit;
 
@@ -27,6 +28,21 @@ namespace Ocean.Tests
             Assert.Equal(new[] { 538, 539, 2, 1 }, new ArraySegment<int>(mesh.faces, mesh.faces.Length - 4, 4));
             Assert.Equal(4 * 180 * 2, mesh.faces.Length);
             Assert.All(mesh.faces, index => Assert.InRange(index, 0, mesh.vertices.Length - 1));
+        }
+
+        [Fact]
+        public void DecimalsAreReadTheSameInEveryCulture()
+        {
+            var previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new[] { 0f, 22.5f, 90f }, IESData.Parse(Header + "3 1 1 2 0 0 0 1 1 100\n0 22.5 90\n0\n100 50.5 0\n").vertical_angles);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Ocean.Core
@@ -113,7 +114,7 @@ namespace Ocean.Core
                     for(int j=0; j<result.vertical_angles.Length; j++)
                     {
                         int index = read_index + j;
-                        result.vertical_angles[j] = float.Parse(strings[index]);
+                        result.vertical_angles[j] = float.Parse(strings[index], CultureInfo.InvariantCulture);
                     }
 
                     read_index += result.vertical_angles.Length;
@@ -121,7 +122,7 @@ namespace Ocean.Core
                     for (int j = 0; j < result.horizontal_angles.Length; j++)
                     {
                         int index = read_index + j;
-                        result.horizontal_angles[j] = float.Parse(strings[index]);
+                        result.horizontal_angles[j] = float.Parse(strings[index], CultureInfo.InvariantCulture);
                     }
 
                     read_index += result.horizontal_angles.Length;
@@ -133,7 +134,7 @@ namespace Ocean.Core
                             // Candela values are stored row by row, one horizontal plane at a
                             // time, each with all of its vertical angles.
                             int index = read_index + j * result.vertical_angles.Length + k;
-                            result.candelas[j][k] = float.Parse(strings[index]);
+                            result.candelas[j][k] = float.Parse(strings[index], CultureInfo.InvariantCulture);
                         }
                     }
                 }
