@@ -71,13 +71,13 @@ namespace Ocean.Tests
         public void BinaryWriteXmlWritesTheElementTree()
         {
             var document = new XmlDocument();
-            document.LoadXml("<a n='1'><b/></a>");
+            document.LoadXml("<a n='1'><!--c--><b>hi</b></a>");
             var stream = new MemoryStream();
             var writer = new BinaryWriter(stream, "r");
             writer.WriteXML(document.DocumentElement);
             writer.Close();
 
-            Assert.Equal(new byte[] { 0x01, 1, (byte)'r', 0x01, 1, (byte)'a', 0x04, 1, (byte)'n', 0x0E, 1, (byte)'1', 0x01, 1, (byte)'b', 0x03, 0x03, 0x03 }, stream.ToArray());
+            Assert.Equal(new byte[] { 0x01, 1, (byte)'r', 0x01, 1, (byte)'a', 0x04, 1, (byte)'n', 0x0E, 1, (byte)'1', 0x01, 1, (byte)'b', 0x0E, 2, (byte)'h', (byte)'i', 0x03, 0x03, 0x03 }, stream.ToArray());
         }
     }
 }

@@ -442,15 +442,16 @@ namespace Ocean.IO
             {
                 AddAttribute(attrib.Name, attrib.Value);
             }
-            // Text nodes and other non-element children fail the XmlElement cast, so this loop
-            // only suits element-only children.
-            foreach(XmlElement child in value.ChildNodes)
+            // Text, whitespace and comment children are not elements, so WriteXML skips them as
+            // null. The element's text becomes its value while its tag is still open, that is
+            // when it has no element children.
+            foreach(XmlNode child in value.ChildNodes)
             {
-                WriteXML(child);
+                WriteXML(child as XmlElement);
             }
-            if (!string.IsNullOrEmpty(value.Value))
+            if (!string.IsNullOrEmpty(value.InnerText))
             {
-                AddValue(value.Value);
+                AddValue(value.InnerText);
             }
             PopElement();
         }
