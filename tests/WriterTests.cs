@@ -50,6 +50,7 @@ namespace Ocean.Tests
             writer.PushElement("late");
 
             Assert.Equal(new byte[] { 0x01, 4, (byte)'r', (byte)'o', (byte)'o', (byte)'t', 0x04, 1, (byte)'a', 0x08, 0, 0, 0, 5, 0x04, 1, (byte)'s', 0x17, 0x03 }, stream.ToArray());
+            Assert.Throws<System.ArgumentException>(() => new BinaryWriter(new MemoryStream(), "root").AddValue(1.5));
         }
 
         [Fact]

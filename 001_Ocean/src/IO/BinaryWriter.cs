@@ -409,8 +409,9 @@ namespace Ocean.IO
             }
             else
             {
-                // An unsupported type writes nothing after the attribute or keyword before it.
-                Console.WriteLine("Binary writer error : Type mismatch");
+                // An unsupported type has no payload to write after the attribute or keyword before
+                // it, so it throws and the caller learns the stream is incomplete.
+                throw new ArgumentException("Binary writer error : Type mismatch " + valuetype);
             }
 
         }
