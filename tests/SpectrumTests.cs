@@ -24,6 +24,7 @@ namespace Ocean.Tests
         public void RgbSpectrumIsDecodedWithItsGamma()
         {
             Near(0.5f, 1f, 0f, Simulate("<spectrum type='rgb' rgb='0.25 1 0' gamma='2'/>"));
+            Near(0.25f, 1f, 0f, Simulate("<spectrum type='rgb' rgb='0.25 1 0'/>"));
         }
 
         [Fact]
@@ -31,6 +32,7 @@ namespace Ocean.Tests
         {
             Near(1f, 1f, 1f, Simulate("<spectrum type='uniform' value='3'/>"));
             Near(0f, 2f, 0f, Simulate("<spectrum type='preset' value='primaryG' gain='2'/>"));
+            Near(1f, 1f, 1f, Simulate("<spectrum type='preset' value='D65'/>"));
             Near(0.18f, 0.18f, 0.18f, Simulate("<spectrum type='preset' value='unknown' gain='2'/>"));
             Near(0.18f, 0.18f, 0.18f, Simulate("<spectrum type='other'/>"));
             Assert.Equal(2f, Simulate("<spectrum type='blackbody' temp='6500' gain='2'/>").Length, 3);

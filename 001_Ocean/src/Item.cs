@@ -722,9 +722,9 @@ namespace Ocean
             #region preset
             else if (type == "preset")
             {
-                // TryParse writes 0 on failure, so a missing gain becomes 0, not the initial 1. An
-                // unknown preset value falls through to the grey default.
-                float gain = 1; float.TryParse(spectrum.GetAttribute("gain"), out gain);
+                // A missing or unreadable gain keeps 1. An unknown preset value falls through to
+                // the grey default.
+                float gain; if (!float.TryParse(spectrum.GetAttribute("gain"), out gain)) gain = 1;
 
                 switch (spectrum.GetAttribute("value"))
                 {
@@ -750,10 +750,10 @@ namespace Ocean
             {
                 Vec3f srgb = Utility.parseVector(spectrum.GetAttribute("rgb"));
 
-                float gamma = 1.0f; float.TryParse(spectrum.GetAttribute("gamma"), out gamma);
+                float gamma; if (!float.TryParse(spectrum.GetAttribute("gamma"), out gamma)) gamma = 1.0f;
 
-                // The ^ operator is applied with exponent 1/gamma. A missing gamma parses to 0,
-                // which gives an infinite exponent.
+                // The ^ operator is applied with exponent 1/gamma. A missing or unreadable gamma
+                // keeps 1, so the values pass unchanged.
                 return srgb ^ (1.0f / gamma);
             }
             #endregion
