@@ -47,6 +47,7 @@ namespace Ocean.Tests
             var b = document.SelectSingleNode("a/b");
             Assert.Equal("a/b/c", Xml.GetPath(b.FirstChild));
             Assert.Equal("c/@n", Xml.RelativePath("a/b/c/@n", b));
+            Assert.Equal("", Xml.RelativePath("a/b", b.FirstChild));
             Assert.True(Xml.IsAttribute("a/@n"));
             Assert.Equal("n", Xml.NodeName("a/@n"));
             Assert.Null(Xml.NodeName("a"));

@@ -251,10 +251,7 @@ namespace Ocean
 
             int sameCount = 0;
 
-            // The bound uses path.Length, the character count, with mypath indexed inside the
-            // loop; the loop relies on parentNodes being the shorter array or a mismatch breaking
-            // out first.
-            for (int i = 0; i < path.Length && i < parentNodes.Length; i++)
+            for (int i = 0; i < mypath.Length && i < parentNodes.Length; i++)
             {
                 if (parentNodes[i] != mypath[i]) break;
                 sameCount++;
@@ -263,9 +260,8 @@ namespace Ocean
             var pathRequest = new string[mypath.Length - sameCount];
             Array.Copy(mypath, sameCount, pathRequest, 0, pathRequest.Length);
 
-            // Aggregate throws on an empty array, so a path fully equal to node's path raises an
-            // InvalidOperationException.
-            return pathRequest.Aggregate((a, b) => a + '/' + b);
+            // A path that node's path fully covers gives an empty string.
+            return string.Join("/", pathRequest);
         }
 
         public static bool IsAttribute(string path)
