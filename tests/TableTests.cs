@@ -37,6 +37,11 @@ namespace Ocean.Tests
             fixedTable.SetRegion(0, 0, Numbered(2, 2));
             Assert.Equal(1, fixedTable.Columns);
             Assert.Equal(10, fixedTable[1, 0]);
+
+            var mixed = new Table(1, 2);
+            mixed[0, 0] = "a";
+            mixed[0, 1] = 2.5;
+            Assert.Equal(new object[] { "a", 2.5 }, mixed.GetRegion(0, 0, 1, 2, false)[0]);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using System.Reflection;
 /// <summary>
 /// Copies writable properties by reflection into a fresh instance of the source's runtime type,
 /// recursing into reference-typed property values; the type needs a parameterless constructor or
-/// Activator throws.
+/// Activator throws. Strings and boxed values are immutable and come back as they are.
 /// </summary>
 public static class ObjectExtension
 {
@@ -16,6 +16,8 @@ public static class ObjectExtension
             return null;
 
         Type typeSource = objSource.GetType();
+        if (typeSource.IsValueType || objSource is string)
+            return objSource;
 
         object objTarget = Activator.CreateInstance(typeSource);
 
