@@ -362,14 +362,14 @@ namespace Ocean
         }
 
         /// <summary>
-        /// Async void: LoadSchemas does not wait for this, so Schemas may be read before every
-        /// schema is added, and exceptions cannot be caught by the caller.
+        /// Reads synchronously, so every schema is in the list once LoadSchemas returns, and a
+        /// malformed resource throws to the caller.
         /// </summary>
-        public static async void ReadXMLStream(System.Reflection.Assembly assembly, string path)
+        public static void ReadXMLStream(System.Reflection.Assembly assembly, string path)
         {
             var stream = assembly.GetManifestResourceStream(path);
             byte[] buffer = new byte[stream.Length];
-            await stream.ReadAsync(buffer, 0, buffer.Length);
+            stream.Read(buffer, 0, buffer.Length);
             stream.Close();
             // Decoded as ASCII, so bytes above 127 become '?'.
             var schema = Schema.Load(System.Text.Encoding.ASCII.GetString(buffer));
