@@ -51,6 +51,12 @@ namespace Ocean.Tests
             Assert.Contains("tif", schema.SupportedImageExtensions);
             Assert.Same(schema, SchemaManager.FindSchema(new Core.Version { Major = schema.Version.Major, Minor = -1, Patch = -1, Bugfix = -1 }));
             Assert.Null(SchemaManager.FindSchema(new Core.Version { Major = schema.Version.Major, Minor = 99 }));
+
+            var loaded = SchemaManager.Schemas.Count;
+            SchemaManager.ReadXMLStream(typeof(SchemaTests).Assembly, "utf8-schema.xml");
+            var utf8 = SchemaManager.Schemas[loaded];
+            SchemaManager.Schemas.Remove(utf8);
+            Assert.Equal("Bo\u00eete", utf8.PrettyName("shape", "box"));
         }
 
         [Fact]

@@ -371,8 +371,8 @@ namespace Ocean
             byte[] buffer = new byte[stream.Length];
             stream.Read(buffer, 0, buffer.Length);
             stream.Close();
-            // Decoded as ASCII, so bytes above 127 become '?'.
-            var schema = Schema.Load(System.Text.Encoding.ASCII.GetString(buffer));
+            // Decoded as UTF-8, without the byte-order mark that LoadXml would refuse.
+            var schema = Schema.Load(System.Text.Encoding.UTF8.GetString(buffer).TrimStart('\uFEFF'));
             if (schema != null)
             {
                 _schemas.Add(schema);
