@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Ocean.Core;
 using Xunit;
 
@@ -33,16 +32,7 @@ namespace Ocean.Tests
         [Fact]
         public void DecimalsAreReadTheSameInEveryCulture()
         {
-            var previous = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                Assert.Equal(new[] { 0f, 22.5f, 90f }, IESData.Parse(Header + "3 1 1 2 0 0 0 1 1 100\n0 22.5 90\n0\n100 50.5 0\n").vertical_angles);
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = previous;
-            }
+            DecimalComma.Run(() => Assert.Equal(new[] { 0f, 22.5f, 90f }, IESData.Parse(Header + "3 1 1 2 0 0 0 1 1 100\n0 22.5 90\n0\n100 50.5 0\n").vertical_angles));
         }
 
         [Fact]

@@ -9,17 +9,21 @@ namespace Ocean.Tests
         [Fact]
         public void LightGoesToAnEmitterNodeAndBack()
         {
-            var schema = SchemaManager.BestSchema;
-            var node = LightTranslator.Translate(new LightInterface { Name = "lamp", Color = new Vec3f(1f, 0.5f, 0f), Power = 3, Type = LightType.Point }, schema);
-            Assert.Equal("emitter", node.Name);
-            Assert.Equal("lambertian", node.GetAttribute("type"));
-            Assert.Equal("1 0.5 0", ((XmlElement)node.SelectSingleNode("spectrum")).GetAttribute("rgb"));
+            DecimalComma.Run(() =>
+            {
+                var schema = SchemaManager.BestSchema;
+                var node = LightTranslator.Translate(new LightInterface { Name = "lamp", Color = new Vec3f(1f, 0.5f, 0f), Power = 2.5, Type = LightType.Point }, schema);
+                Assert.Equal("emitter", node.Name);
+                Assert.Equal("lambertian", node.GetAttribute("type"));
+                Assert.Equal("2.5", node.GetAttribute("multiplier"));
+                Assert.Equal("1 0.5 0", ((XmlElement)node.SelectSingleNode("spectrum")).GetAttribute("rgb"));
 
-            var light = LightTranslator.Translate(node, schema);
-            Assert.Equal("lamp", light.Name);
-            Assert.Equal(3, light.Power);
-            Assert.Equal(LightMetric.Spectral, light.Metric);
-            Assert.Equal(0.7297f, light.Color.y, 3);
+                var light = LightTranslator.Translate(node, schema);
+                Assert.Equal("lamp", light.Name);
+                Assert.Equal(2.5, light.Power);
+                Assert.Equal(LightMetric.Spectral, light.Metric);
+                Assert.Equal(0.7297f, light.Color.y, 3);
+            });
         }
 
         [Fact]

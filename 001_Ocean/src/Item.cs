@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
@@ -483,16 +484,16 @@ namespace Ocean
             x = y = z = 0;
 
             // Only the first three tokens are read, and extra tokens are ignored. Parsing uses the
-            // current culture.
+            // invariant culture, as ToString of Vec3f writes it.
             var input_strs = input.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
             if (input_strs.Length < 3) return false;
             bool flag = true;
             // All three parses run even after a failure, so x, y and z always hold whatever each
             // one parsed, with 0 for a failed token.
-            var xp = double.TryParse(input_strs[0], out x); flag &= xp;
-            var yp = double.TryParse(input_strs[1], out y); flag &= yp;
-            var zp = double.TryParse(input_strs[2], out z); flag &= zp;
+            var xp = double.TryParse(input_strs[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x); flag &= xp;
+            var yp = double.TryParse(input_strs[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y); flag &= yp;
+            var zp = double.TryParse(input_strs[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z); flag &= zp;
 
             return flag;
         }
@@ -675,7 +676,7 @@ namespace Ocean
             if (type == "uniform")
             {
                 // get value and cast (uniform value will be cut between 0 and 1).
-                float value = 0; float.TryParse(spectrum.GetAttribute("value"), out value);
+                float value = 0; float.TryParse(spectrum.GetAttribute("value"), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
                 // Uniform spectra are clamped to 0 to 1 and copied to all three channels; a
                 // missing value gives black.
                 return new Vec3f(Clamp(value, 0, 1));
@@ -686,10 +687,10 @@ namespace Ocean
             else if (type == "blackbody")
             {
                 // get parameter temp from xml expression
-                double temp = 0, gain = 0; double.TryParse(spectrum.GetAttribute("temp"), out temp);
+                double temp = 0, gain = 0; double.TryParse(spectrum.GetAttribute("temp"), NumberStyles.Float, CultureInfo.InvariantCulture, out temp);
 
                 // get parameter gain from xml expression
-                double.TryParse(spectrum.GetAttribute("gain"), out gain);
+                double.TryParse(spectrum.GetAttribute("gain"), NumberStyles.Float, CultureInfo.InvariantCulture, out gain);
 
                 // estimate rgb value using blackbody
                 Vec3f rgb = Physics.XYZToRGB(Physics.BlackbodyColorXYZ(temp)).Normalized;
@@ -706,7 +707,7 @@ namespace Ocean
             else if (type == "cauchy")
             {
                 // get parameters b and c from xml expression
-                double B = 0, C = 0; double.TryParse(spectrum.GetAttribute("b"), out B); double.TryParse(spectrum.GetAttribute("c"), out C);
+                double B = 0, C = 0; double.TryParse(spectrum.GetAttribute("b"), NumberStyles.Float, CultureInfo.InvariantCulture, out B); double.TryParse(spectrum.GetAttribute("c"), NumberStyles.Float, CultureInfo.InvariantCulture, out C);
 
                 // estimate XYZ from Cauchy dispersion
                 Vec3f rgb = Physics.XYZToRGB(Physics.CauchyColorXYZ(B, C)).Normalized;
@@ -720,7 +721,7 @@ namespace Ocean
             {
                 // A missing or unreadable gain keeps 1. An unknown preset value falls through to
                 // the grey default.
-                float gain; if (!float.TryParse(spectrum.GetAttribute("gain"), out gain)) gain = 1;
+                float gain; if (!float.TryParse(spectrum.GetAttribute("gain"), NumberStyles.Float, CultureInfo.InvariantCulture, out gain)) gain = 1;
 
                 switch (spectrum.GetAttribute("value"))
                 {
@@ -746,7 +747,7 @@ namespace Ocean
             {
                 Vec3f srgb = Utility.parseVector(spectrum.GetAttribute("rgb"));
 
-                float gamma; if (!float.TryParse(spectrum.GetAttribute("gamma"), out gamma)) gamma = 1.0f;
+                float gamma; if (!float.TryParse(spectrum.GetAttribute("gamma"), NumberStyles.Float, CultureInfo.InvariantCulture, out gamma)) gamma = 1.0f;
 
                 // The ^ operator is applied with exponent 1/gamma. A missing or unreadable gamma
                 // keeps 1, so the values pass unchanged.
@@ -758,8 +759,8 @@ namespace Ocean
             else if (type == "square")
             {
                 double lambdaMin = 0, lambdaMax = 0, valueBase = 0, valueTop = 0;
-                double.TryParse(spectrum.GetAttribute("min"), out lambdaMin); double.TryParse(spectrum.GetAttribute("max"), out lambdaMax);
-                double.TryParse(spectrum.GetAttribute("base"), out valueBase); double.TryParse(spectrum.GetAttribute("top"), out valueTop);
+                double.TryParse(spectrum.GetAttribute("min"), NumberStyles.Float, CultureInfo.InvariantCulture, out lambdaMin); double.TryParse(spectrum.GetAttribute("max"), NumberStyles.Float, CultureInfo.InvariantCulture, out lambdaMax);
+                double.TryParse(spectrum.GetAttribute("base"), NumberStyles.Float, CultureInfo.InvariantCulture, out valueBase); double.TryParse(spectrum.GetAttribute("top"), NumberStyles.Float, CultureInfo.InvariantCulture, out valueTop);
 
                 List<KeyValuePair<double, double>> spectrumdata = new List<KeyValuePair<double, double>>();
 
@@ -789,10 +790,10 @@ namespace Ocean
                 {
                     double key = 0, val = 0;
 
-                    if (double.TryParse(data[i], out key))
+                    if (double.TryParse(data[i], NumberStyles.Float, CultureInfo.InvariantCulture, out key))
                     {
                         if ((i += 1) >= data.Length) break;
-                        if (double.TryParse(data[i], out val)) spectrumdata.Add(new KeyValuePair<double, double>(key, val));
+                        if (double.TryParse(data[i], NumberStyles.Float, CultureInfo.InvariantCulture, out val)) spectrumdata.Add(new KeyValuePair<double, double>(key, val));
                     }
                 }
 

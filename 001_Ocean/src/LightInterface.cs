@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace Ocean
@@ -35,8 +36,8 @@ namespace Ocean
             else if (!xml.HasAttribute("metric") || xml.GetAttribute("metric") == "basespectrum")
             {
                 light.Metric = LightMetric.Spectral;
-                // Double.Parse uses the current culture and throws on a missing attribute.
-                light.Power = Double.Parse(xml.GetAttribute("multiplier"));
+                // Double.Parse uses the invariant culture and throws on a missing attribute.
+                light.Power = Double.Parse(xml.GetAttribute("multiplier"), CultureInfo.InvariantCulture);
             }
             else
             {
@@ -53,7 +54,7 @@ namespace Ocean
                     light.Metric = LightMetric.EnerEmittance;
                 if (xml.GetAttribute("quantity") == "enerrad")
                     light.Metric = LightMetric.EnerRadiance;
-                light.Power = Double.Parse(xml.GetAttribute("value"));
+                light.Power = Double.Parse(xml.GetAttribute("value"), CultureInfo.InvariantCulture);
             }
             return light;
         }
@@ -82,7 +83,7 @@ namespace Ocean
                     Name = light.Name,
                     Type = light.Type == LightType.Spot ? "softcone" : "lambertian"
                 });
-                result.SetAttribute("multiplier", light.Power.ToString());
+                result.SetAttribute("multiplier", light.Power.ToString(CultureInfo.InvariantCulture));
             }
             var result_spectrum = result.SelectSingleNode("spectrum") as XmlElement;
             var source_spectrum = schema.CreateNode(document, "spectrum", "rgb", "spectrum");

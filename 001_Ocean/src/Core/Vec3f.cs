@@ -4,8 +4,8 @@ using System.Drawing;
 namespace Ocean.Core
 {
     /// <summary>
-    /// Three-float vector used for positions, directions and rgb colours. ToString gives "x y z",
-    /// which Utility.parseVector reads back.
+    /// Three-float vector used for positions, directions and rgb colours. ToString gives "x y z"
+    /// with the invariant culture, which Utility.parseVector reads back.
     /// </summary>
     public class Vec3f
     {
@@ -59,6 +59,6 @@ namespace Ocean.Core
         /// </summary>
         public static implicit operator Vec3f(Color color) => new Vec3f(color.R / 255.0f, color.G / 255.0f, color.B / 255.0f);
 
-        public override string ToString() => $"{x} {y} {z}";
+        public override string ToString() => FormattableString.Invariant($"{x} {y} {z}");
     }
 }
