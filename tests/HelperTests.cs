@@ -35,6 +35,8 @@ namespace Ocean.Tests
             Assert.True(version > Version.FromString("10.1.9.9"));
             Assert.True(version < Version.FromString("10.2.3.1"));
             Assert.True(version == Version.FromString("10.2.3.0"));
+            Assert.False(version == null);
+            Assert.True(version != null);
             Assert.False((bool)Version.FromString("x"));
             Assert.Equal("Ocean 2022 (OCXML 10.2.3.0)", version.ToPrettyString());
         }

@@ -54,13 +54,17 @@ namespace Ocean.Core
 
         public static bool operator <( Version left, Version right )
         {
-            // Strict less-than, derived as "not equal and not greater". All operators dereference
-            // both sides, so a null operand throws.
+            // Strict less-than, derived as "not equal and not greater". The ordering operators
+            // dereference both sides, so a null operand throws; == and != accept null.
             return left != right && !( left > right );
         }
 
         public static bool operator ==( Version left, Version right )
         {
+            if ( ReferenceEquals( left, right ) )
+                return true;
+            if ( left is null || right is null )
+                return false;
             return left.Major == right.Major && left.Minor == right.Minor && left.Patch == right.Patch && left.Bugfix == right.Bugfix;
         }
 
