@@ -33,10 +33,8 @@ namespace Ocean.Core
 
         public override int GetHashCode()
         {
-            // The hash uses the object reference, while Equals compares components. Two equal
-            // Versions can therefore hash differently, which matters when Version is used as a
-            // dictionary key.
-            return base.GetHashCode();
+            // Built from the same components that Equals compares, so equal Versions hash alike.
+            return ( Major, Minor, Patch, Bugfix ).GetHashCode();
         }
 
         public static explicit operator bool( Version version )
