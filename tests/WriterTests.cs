@@ -51,6 +51,10 @@ namespace Ocean.Tests
 
             Assert.Equal(new byte[] { 0x01, 4, (byte)'r', (byte)'o', (byte)'o', (byte)'t', 0x04, 1, (byte)'a', 0x08, 0, 0, 0, 5, 0x04, 1, (byte)'s', 0x17, 0x03 }, stream.ToArray());
             Assert.Throws<System.ArgumentException>(() => new BinaryWriter(new MemoryStream(), "root").AddValue(1.5));
+
+            var accented = new MemoryStream();
+            new BinaryWriter(accented, "r").AddAttribute("\u00e9", "");
+            Assert.Equal(new byte[] { 0x01, 1, (byte)'r', 0x04, 2, 0xC3, 0xA9, 0x17 }, accented.ToArray());
         }
 
         [Fact]

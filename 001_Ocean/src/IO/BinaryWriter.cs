@@ -316,9 +316,8 @@ namespace Ocean.IO
             name = truncate(name);
             Writer.Write(Keywords.AttributeNew);
 
-            // Unlike element names, this length counts chars, and a single byte is written with no
-            // long form.
-            Writer.Write((Byte)name.Length);
+            // As for element names, the length counts the UTF-8 bytes of the payload.
+            writelen(Encoding.UTF8.GetByteCount(name));
 
             Writer.Write(name.ToCharArray());
         }
