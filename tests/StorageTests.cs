@@ -16,7 +16,7 @@ namespace Ocean.Tests
         {
             var view = Storage.Add("<instrument name='v' type='view'/>");
             Storage.Add("<instrument name='cam' type='pinhole'/>");
-            Storage.Add("<environment name='sky'/>");
+            Storage.Add("<?xml version='1.0'?><!--stored--><environment name='sky'/>");
             Storage.Add();
 
             Assert.True(Storage.Contains(view));

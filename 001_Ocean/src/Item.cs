@@ -204,7 +204,7 @@ namespace Ocean
 
 
         /// <summary>
-        /// Matches items whose first child is an element named type, optionally filtered further by
+        /// Matches items whose root element is named type, optionally filtered further by
         /// condition; lazily enumerates the live dictionary, so Add or Remove during iteration
         /// throws.
         /// </summary>
@@ -212,7 +212,7 @@ namespace Ocean
         {
             foreach (KeyValuePair<Guid, Item> pair in CurrentStorage.Data)
             {
-                var element = pair.Value.Document.FirstChild as XmlElement;
+                var element = pair.Value.Document.DocumentElement;
                 if (element != null && element.Name == type && (condition == null || condition(element))) yield return pair.Key;
             }
         }
@@ -221,7 +221,7 @@ namespace Ocean
         {
             foreach (var id in FindAll(type, condition))
             {
-                yield return CurrentStorage.Data[id].Document.FirstChild as XmlElement;
+                yield return CurrentStorage.Data[id].Document.DocumentElement;
             }
         }
         #endregion
