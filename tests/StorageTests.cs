@@ -46,6 +46,9 @@ namespace Ocean.Tests
             Storage.Add(id, document.DocumentElement);
             Assert.Same(item, Storage.Get(id));
             Assert.Equal(before, item.Hash);
+            var declared = Storage.Add("<?xml version='1.0'?><material name='d'/>");
+            Storage.Add(declared, document.DocumentElement);
+            Assert.Equal("a", Storage.Get(declared).Document.DocumentElement.GetAttribute("name"));
             Storage.Add(id, "<material name='c'/>");
             Assert.NotSame(item, Storage.Get(id));
         }

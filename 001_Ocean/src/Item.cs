@@ -178,9 +178,8 @@ namespace Ocean
                 // A node from another document must be imported before ReplaceChild or AppendChild
                 // will accept it.
                 var imported_node = CurrentStorage.Data[id].Document.ImportNode(xml, true) as XmlElement;
-                // FirstChild is taken as the root, so a document that starts with a declaration or
-                // comment would have that node replaced instead.
-                if (CurrentStorage.Data[id].Document.FirstChild != null) CurrentStorage.Data[id].Document.ReplaceChild(imported_node, CurrentStorage.Data[id].Document.FirstChild);
+                // The root element is replaced; a declaration or comment before it stays.
+                if (CurrentStorage.Data[id].Document.DocumentElement != null) CurrentStorage.Data[id].Document.ReplaceChild(imported_node, CurrentStorage.Data[id].Document.DocumentElement);
                 else CurrentStorage.Data[id].Document.AppendChild(imported_node);
             }
             else
