@@ -83,7 +83,7 @@ namespace Ocean.Tests
             doc.RenderMaterials.Add(layerMaterial);
             var stored = RenderMaterial.CreateBasicMaterial(new Material(), doc);
             stored.Name = "Stored";
-            stored.Fields.Set(Core.Keys.MaterialItemField, Storage.Add("<material name='Stored' type='generic'><bsdf name='bsdf' type='black'/></material>"));
+            stored.Fields.Set(Core.Keys.MaterialItemField, Storage.Add("<?xml version='1.0'?><material name='Stored' type='generic'><bsdf name='bsdf' type='black'/></material>"));
             doc.RenderMaterials.Add(stored);
 
             var parent = doc.Layers.Add(new Layer { Name = "Parent", RenderMaterial = stored });

@@ -1543,7 +1543,7 @@ namespace OceanExporter.v2 {
                 // null entry would throw below.
                 var lightItem = Storage.Get(guid);
 
-                XmlElement lightElement = lightItem.Document.FirstChild as XmlElement;
+                XmlElement lightElement = lightItem.Document.DocumentElement;
                 lightElement.SetAttribute("name", "emitter");
 
                 // Check if an update is needed
@@ -2443,11 +2443,11 @@ namespace OceanExporter.v2 {
                 var entry = Storage.Get(materialGuid);
 
                 // Corrupted element type ? Not exported
-                if (entry == null || entry.Document.FirstChild.Name != "material") {
+                if (entry == null || entry.Document.DocumentElement.Name != "material") {
                     return false;
                 }
 
-                writer.WriteXML(entry.Document.FirstChild as XmlElement);
+                writer.WriteXML(entry.Document.DocumentElement);
                 return true; // it's an ocean material.
             }
 
@@ -2639,7 +2639,7 @@ namespace OceanExporter.v2 {
                         // The stored environment keeps its content, but its name and direction are
                         // overwritten from the light, the direction negated to point toward the
                         // source.
-                        directionalLightEnvNode = Storage.Get(guid).Document.FirstChild as XmlElement;
+                        directionalLightEnvNode = Storage.Get(guid).Document.DocumentElement;
                         directionalLightEnvNode.SetAttribute("name", envName);
                         directionalLightEnvNode.SetAttribute("direction", new Vec3f(-light.LightGeometry.Direction.X, -light.LightGeometry.Direction.Y, -light.LightGeometry.Direction.Z).ToString());
                     }
