@@ -69,10 +69,10 @@ namespace Ocean.Tests
             info.ListChildren.Add(new NodeCreationInfo { Class = "shape", Type = "ball", Name = "dropped" });
             var node = schema.CreateNode(document, info);
 
-            // Nested parameters follow the default choice, whatever value is passed.
+            // Nested parameters follow the chosen value.
             Assert.Equal("wire", node.GetAttribute("mode"));
-            Assert.Equal("1", node.GetAttribute("fill"));
-            Assert.False(node.HasAttribute("thickness"));
+            Assert.Equal("2", node.GetAttribute("thickness"));
+            Assert.False(node.HasAttribute("fill"));
             Assert.Equal("list", ((XmlElement)node.SelectSingleNode("param[@name='profile']")).GetAttribute("type"));
             Assert.Equal(new[] { "base", "p1" }, node.SelectNodes("part").Cast<XmlElement>().Select(e => e.GetAttribute("name")));
 

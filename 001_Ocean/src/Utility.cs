@@ -284,13 +284,13 @@ namespace Ocean
                 element.SetAttribute(name, info.Parameters[name]);
             else
                 element.SetAttribute(name, default_value);
-            // Parameters nested under a list choice are added only for the schema's default
-            // choice, even when info overrides the chosen value.
+            // Parameters nested under a list choice are added for the chosen value: the one info
+            // gives, else the schema's default.
             if (type == "list")
             {
                 foreach (XmlElement choice in paramdef.SelectNodes("choice"))
                 {
-                    if (choice.GetAttribute("name") == default_value)
+                    if (choice.GetAttribute("name") == element.GetAttribute(name))
                     {
                         foreach (XmlElement choicedparam in choice.SelectNodes("parameter"))
                         {
