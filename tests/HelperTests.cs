@@ -63,6 +63,9 @@ namespace Ocean.Tests
             Assert.Equal(new[] { "y", "x", "d", "p", "q" }, root.ChildNodes.Cast<XmlNode>().Select(n => n.Name));
             Assert.Equal("<a>\n\t<y />", Utility.Prettify(root).Replace("\r", "").Substring(0, 10));
             Assert.Equal("y", Utility.FindAll(document, "a/y", "a/z").Single().Name);
+            var siblings = new XmlDocument();
+            siblings.LoadXml("<a><b n='1'/><b n='2'/></a>");
+            Assert.Equal(4, Utility.FindAllRecurse(siblings.DocumentElement, "//b", "@n").Length);
 
             var prm = new XmlDocument();
             prm.LoadXml("<i w='1'><prm h='2'/></i>");

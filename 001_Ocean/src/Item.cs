@@ -824,30 +824,29 @@ namespace Ocean
         }
 
         /// <summary>
-        /// Searches root, then re-applies each XPath from every direct child, dropping nodes whose
-        /// GetPath was already seen. Same-named siblings share a path, so only the first of them is
-        /// kept.
+        /// Searches root, then re-applies each XPath from every direct child, dropping nodes that
+        /// were already found, so each node is listed once, same-named siblings included.
         /// </summary>
         public static XmlNode[] FindAllRecurse(XmlNode root, params string[] parameters)
         {
             var list = new List<XmlNode>();
-            var paths = new HashSet<string>();
+            var seen = new HashSet<XmlNode>();
 
             if (parameters != null)
             {
                 foreach (var path in parameters)
                 {
-                    var found = root.SelectNodes(path).Cast<XmlNode>().Where(n => !paths.Contains(Xml.GetPath(n))).ToList();
+                    var found = root.SelectNodes(path).Cast<XmlNode>().Where(n => !seen.Contains(n)).ToList();
                     list.AddRange(found);
-                    paths.UnionWith(found.Select(n => Xml.GetPath(n)));
+                    seen.UnionWith(found);
                 }
 
                 foreach (XmlNode child in root.ChildNodes)
                 {
                     var found = FindAll(child, parameters)
-                        .Where(n => !paths.Contains(Xml.GetPath(n))).ToList();
+                        .Where(n => !seen.Contains(n)).ToList();
                     list.AddRange(found);
-                    paths.UnionWith(found.Select(n => Xml.GetPath(n)));
+                    seen.UnionWith(found);
                 }
             }
 
