@@ -110,6 +110,8 @@ namespace Ocean.Tests
             Assert.False(Utility.IsParent(file, other));
             Assert.Equal(string.Join(sep, "x", "f"), Utility.RelativePath(file, System.IO.Path.Combine(root, "a")));
             Assert.Equal(string.Join(sep, "..", "..", "x", "f"), Utility.RelativePath(file, other));
+            Assert.True(Utility.IsParent(file, System.IO.Path.Combine(root, "a") + sep));
+            Assert.Equal(string.Join(sep, "..", "..", "x", "f"), Utility.RelativePath(file, other + sep));
             Assert.Equal(System.IO.Path.Combine(root, "a"), Utility.CommonPath(file, other));
 
             var filters = Utility.CreateFileDialogFilters(new[] { "jpg", "xyz" });

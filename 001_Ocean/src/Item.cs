@@ -585,9 +585,9 @@ namespace Ocean
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(parent)) return false;
 
             // Compares full paths segment by segment with a case-sensitive ordinal match, so
-            // differing case or a trailing separator on parent gives false.
+            // differing case gives false; a trailing separator on parent is ignored.
             var pathTokens = Path.GetFullPath(path).Split(Path.DirectorySeparatorChar);
-            var parentTokens = Path.GetFullPath(parent).Split(Path.DirectorySeparatorChar);
+            var parentTokens = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
 
             if (pathTokens.Length < parentTokens.Length) return false; // if path is shorter than parent...
 
@@ -628,7 +628,7 @@ namespace Ocean
             string[] relative = null;
 
             var pathTokens = Path.GetFullPath(path).Split(Path.DirectorySeparatorChar);
-            var parentTokens = Path.GetFullPath(parent).Split(Path.DirectorySeparatorChar);
+            var parentTokens = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
 
             if (IsParent(path, parent))
             {
