@@ -367,9 +367,8 @@ namespace Ocean
                 default: ts = TimeSpan.FromSeconds(value); break;
             }
 
-            // The "h" format is the hours component only, so durations of a day or more drop the
-            // days.
-            if (ts.TotalSeconds >= 3600) return ts.ToString(@"h' hours 'm' min 's' sec 'fff' msec'"); // if more than or equals 1 hour
+            // Whole hours are counted from TotalHours, so durations of a day or more keep the days.
+            if (ts.TotalSeconds >= 3600) return (int)ts.TotalHours + ts.ToString(@"' hours 'm' min 's' sec 'fff' msec'"); // if more than or equals 1 hour
             else if (ts.TotalSeconds >= 60) return ts.ToString(@"m' min 's' sec 'fff' msec'"); // if more than or equals 1 min
             else if (ts.TotalSeconds >= 1) return ts.ToString(@"s' sec 'fff' msec'"); // if more than or equals 1 sec
             else return ts.ToString(@"fff' msec'"); // else
