@@ -71,8 +71,9 @@ namespace Ocean
             byte[] bytes = Encoding.UTF8.GetBytes(Document.InnerXml);
 
             // sha1
-            System.Security.Cryptography.SHA1Managed sh = new System.Security.Cryptography.SHA1Managed();
-            byte[] hashbytes = sh.ComputeHash(bytes);
+            byte[] hashbytes;
+            using (System.Security.Cryptography.SHA1Managed sh = new System.Security.Cryptography.SHA1Managed())
+                hashbytes = sh.ComputeHash(bytes);
 
             // Folds the 20 SHA1 bytes into one int by rotating each byte left by its index and
             // XORing. For example, byte 0x01 at index 3 contributes 0x08.
