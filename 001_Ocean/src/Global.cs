@@ -32,7 +32,7 @@ namespace Ocean
             {
                 setSettingsStringFunc("version", pluginVersion.ToString());
                 var rhinoceanRUIPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"McNeel\Rhinoceros\8.0\UI\Plug-ins"), "rhinocean.rui");
-                var rhinoceanRUIBakPath = rhinoceanRUIPath + ".rui_bak";
+                var rhinoceanRUIBakPath = Path.ChangeExtension(rhinoceanRUIPath, ".rui_bak");
                 // A delete failure is ignored so a locked or missing file does not stop loading.
                 try
                 {
