@@ -19,6 +19,7 @@ namespace Ocean.Tests
             OceanExporterPlugin.Instance.Settings.SetString("ocean-custom-configurations", "");
             var mine = ExportConfigurationManager.DefaultConfiguration.Clone("Mine");
             mine.Filter.EmbedImages = true;
+            mine.Filter.SuffixViewport = false;
             mine.Ruleset.ApplyRule(Rule(ExportType.Light, ExportFormat.Binary, "lights"));
 
             Assert.True(ExportConfigurationManager.SaveConfiguration(mine));
@@ -31,6 +32,7 @@ namespace Ocean.Tests
             Assert.True(found.InstrumentFixedGain);
             Assert.True(found.Clone(null).PreferSkylight);
             Assert.True(found.Filter.EmbedImages);
+            Assert.False(found.Filter.SuffixViewport);
             Assert.Equal("lights", found.Ruleset.FindRule(ExportType.Light).FileSuffix);
             Assert.Same(ExportConfigurationManager.AllXmlConfiguration, ExportConfigurationManager.FindConfiguration("AllXml"));
 

@@ -45,6 +45,7 @@ namespace OceanExporter.v2
             root.SetAttribute("allmaterials", AllMaterials.ToString());
             root.SetAttribute("currentenvironment", CurrentEnvironment.ToString());
             root.SetAttribute("currentviewport", CurrentViewport.ToString());
+            root.SetAttribute("suffixviewport", SuffixViewport.ToString());
             root.SetAttribute("currentlayerstate", CurrentLayerstate.ToString());
             root.SetAttribute("embedimages", EmbedImages.ToString());
             return root;
@@ -68,6 +69,7 @@ namespace OceanExporter.v2
             bool.TryParse(root.GetAttribute("allmaterials"), out filter.AllMaterials);
             bool.TryParse(root.GetAttribute("currentenvironment"), out filter.CurrentEnvironment);
             bool.TryParse(root.GetAttribute("currentviewport"), out filter.CurrentViewport);
+            bool.TryParse(root.GetAttribute("suffixviewport"), out filter.SuffixViewport);
             bool.TryParse(root.GetAttribute("currentlayerstate"), out filter.CurrentLayerstate);
             bool.TryParse(root.GetAttribute("embedimages"), out filter.EmbedImages);
             return filter;
