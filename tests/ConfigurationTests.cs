@@ -33,6 +33,7 @@ namespace Ocean.Tests
             Assert.True(found.Clone(null).PreferSkylight);
             Assert.True(found.Filter.EmbedImages);
             Assert.False(found.Filter.SuffixViewport);
+            Assert.False(found.Clone(null).Filter.SuffixViewport);
             Assert.Equal("lights", found.Ruleset.FindRule(ExportType.Light).FileSuffix);
             Assert.Same(ExportConfigurationManager.AllXmlConfiguration, ExportConfigurationManager.FindConfiguration("AllXml"));
 

@@ -31,6 +31,7 @@ namespace OceanExporter.v2
                 AllMaterials = this.AllMaterials,
                 CurrentEnvironment = this.CurrentEnvironment,
                 CurrentViewport = this.CurrentViewport,
+                SuffixViewport = this.SuffixViewport,
                 CurrentLayerstate = this.CurrentLayerstate,
                 EmbedImages = this.EmbedImages,
             };
