@@ -869,8 +869,8 @@ namespace OceanExporter.v2 {
         /// <param name="filepath">Textre filepath on disk</param>
         /// <param name="option">Export option to use ("embed", or "link")</param>
         private XmlElement CreateImageNode(string name, string filepath, ExportImageOption option) {
-            // Validation uses the checked path, but the node below is built from the original
-            // filepath, not from a substitute found by the search.
+            // The node below is built from the checked path, which may be a substitute found by
+            // the search when filepath is missing.
             var path = ConsistentImageFilepath(filepath);
             if (path == null) {
                 return null;
@@ -887,13 +887,13 @@ namespace OceanExporter.v2 {
                 // Embedded images are referenced by a linked target and only written later by
                 // ExportEmbeddedImages, which must therefore run after every step that can create
                 // image nodes.
-                info.Parameters.Add("target", ImagePrefix + EmbedImage(filepath));
+                info.Parameters.Add("target", ImagePrefix + EmbedImage(path));
 
                 return Schema.CreateNode(new XmlDocument(), info);
             }
             
             if (option == ExportImageOption.LinkToFilepath) {
-                var absolute = filepath;
+                var absolute = path;
 
                 // use relative path if possible
                 if (!string.IsNullOrWhiteSpace(OutputDirectory) && Utility.IsParent(absolute, OutputDirectory)) {
