@@ -6,6 +6,7 @@ using System.Xml;
 using OceanExporter;
 using OceanExporter.v2;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using Xunit;
 
 namespace Ocean.Tests
@@ -69,6 +70,16 @@ namespace Ocean.Tests
             Assert.Equal(2, parent.SelectNodes("group[@l0='Parent' and @l1='Child']/instance").Count);
             Assert.Equal("1 2 3", Value(xml, "oceanroot/group[@l0='Default']/instance/transform[@type='translate']/@values"));
             Assert.Equal("0.001", Value(xml, "oceanroot/group[@l0='Default']/instance/transform[@type='scale']/@values"));
+        }
+
+        [Fact]
+        public void AnObjectWithoutMeshesKeepsItsMaterialSlot()
+        {
+            var doc = SceneFixture.NewDocument();
+            var mixed = doc.InstanceDefinitions.Add("Mixed", "", Point3d.Origin, new GeometryBase[] { new Brep(), SceneFixture.Quad() }, null);
+            doc.Objects.AddInstanceObject(mixed, Transform.Identity, new ObjectAttributes());
+            var xml = SceneFixture.Load(SceneFixture.Export(doc, ExportConfigurationManager.AllXmlConfiguration.Clone()));
+            Assert.Equal("0 1 2 1 0 2 3 1 ", xml.SelectSingleNode("oceanroot/geometry[@name='Mixed']/meshdata/tris").InnerText);
         }
 
         [Fact]

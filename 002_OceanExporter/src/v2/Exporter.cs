@@ -478,8 +478,10 @@ namespace OceanExporter.v2 {
                     var tris = new List<int>();
 
                     // Objects beyond the material map get no material lookup and their triangles
-                    // carry material id -1.
+                    // carry material id -1. Every object takes its place in the map, with or
+                    // without render meshes.
                     var indicesMat = objIndex < componentsToMaterialIndices.Count ? componentsToMaterialIndices[objIndex] : null;
+                    objIndex++;
 
                     int subObjOffset = 0;
                     int subObjIndex = 0;
@@ -577,8 +579,7 @@ namespace OceanExporter.v2 {
                             }
                         }
 
-                        // Ignoring objects with no vertices, or forced to support multiple meshers
-                        objIndex++;
+                        // Later objects' indices start after all of this object's render meshes.
                         vertices_count += subObjOffset;
 
                         // An object missing any of the four arrays writes nothing, yet its
