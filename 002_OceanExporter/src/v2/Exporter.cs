@@ -552,10 +552,11 @@ namespace OceanExporter.v2 {
                                 uvsData = vmi.TextureCoordinates.ToFloatArray();
                                 uvs.AddRange(uvsData);
 
-                                // UVs are padded with zeros to two floats per vertex. Example: 10
-                                // vertices and 14 UV floats gives 2 * (10 - 7) = 6 zeros.
-                                if (uvs.Count / 2 < vscount) {
-                                    int uvcount = 2 * (vscount - uvs.Count / 2);
+                                // UVs are padded with zeros to two floats per vertex of all the
+                                // object's meshes so far. Example: 10 vertices and 14 UV floats
+                                // gives 2 * (10 - 7) = 6 zeros.
+                                if (uvs.Count / 2 < positions.Count / 3) {
+                                    int uvcount = 2 * (positions.Count / 3 - uvs.Count / 2);
                                     uvs.AddRange(new float[uvcount]);
                                 }
 
