@@ -158,6 +158,9 @@ namespace Ocean.Tests
             Assert.Equal("rhino-objects/environments/Sky", Value(setup, "environment/@target"));
             Assert.Equal("rhino-objects/views/Perspective", Value(setup, "instrument/@target"));
             Assert.Equal("default", Value(xml, "oceanroot/prm/@defaultsetup"));
+            var bare = ExportEverything(configuration => { configuration.Filter.CurrentViewport = true; configuration.Filter.SuffixViewport = false; });
+            Assert.Equal("Perspective", Value(bare, "oceanroot/setup/instrument/@target"));
+            Assert.NotNull(bare.SelectSingleNode("oceanroot/instrument[@name='Perspective']"));
 
             var current = ExportEverything(configuration => configuration.Filter.CurrentEnvironment = true);
             Assert.Equal(new[] { "rhino-objects/environments/Sky" }, current.SelectNodes("oceanroot/environment/@name").Cast<XmlNode>().Select(n => n.Value));

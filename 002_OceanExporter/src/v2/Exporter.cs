@@ -1301,7 +1301,7 @@ namespace OceanExporter.v2 {
                 var view = Document.Views.ActiveView;
 
                 // With the suffix option off, the active view keeps its bare name; ExportSetups
-                // always references ViewportPrefix plus that name.
+                // references it by the same name.
                 ExportView(instrumentWriter, Configuration.Filter.SuffixViewport ? ViewportPrefix + view.ActiveViewport.Name : view.ActiveViewport.Name, new ViewportInfo(view.ActiveViewport), view.ActiveViewport.Size.Width, view.ActiveViewport.Size.Height,
                            0.024f * (float)Math.Max(view.ActiveViewport.FrustumAspect, 1.0));
             }
@@ -2883,8 +2883,8 @@ namespace OceanExporter.v2 {
                 return;
             }
 
-            // View attribution is hard-set on active view.
-            SetupInstrument = ViewportPrefix + Document.Views.ActiveView.ActiveViewport.Name;
+            // View attribution is hard-set on active view, named as ExportInstruments names it.
+            SetupInstrument = (Configuration.Filter.CurrentViewport && !Configuration.Filter.SuffixViewport ? "" : ViewportPrefix) + Document.Views.ActiveView.ActiveViewport.Name;
 
             // Version > 5
             if (Schema.Version.Major >= 5) {
