@@ -174,6 +174,25 @@ namespace Ocean.Tests
         }
 
         [Fact]
+        public void TheCurrentEnvironmentIsLinkedOnASecondRunAndStandsInWhenUnnamed()
+        {
+            var doc = SceneFixture.FullScene();
+            var configuration = SceneFixture.Everything();
+            configuration.Filter.CurrentEnvironment = true;
+            var exporter = new Exporter { Document = doc, Configuration = configuration, OutputDirectory = Path.GetDirectoryName(doc.Path), Name = "twice" };
+            exporter.ExportAll();
+            exporter.ExportAll();
+            var xml = SceneFixture.Load(Path.Combine(Path.GetDirectoryName(doc.Path), "twice.ocxml"));
+            Assert.Equal("rhino-objects/environments/Sky", Value(xml, "oceanroot/environment/@name"));
+            Assert.Equal("rhino-objects/environments/Sky", Value(xml, "oceanroot/setup/environment/@target"));
+
+            var unnamed = SceneFixture.NewDocument();
+            unnamed.RenderSettings.SetRenderEnvironment(Rhino.Render.RenderSettings.EnvironmentUsage.Background, Rhino.Render.RenderEnvironment.NewBasicEnvironment(new Rhino.Render.SimulatedEnvironment()));
+            var standIn = SceneFixture.Load(SceneFixture.Export(unnamed, configuration));
+            Assert.Equal("rhino-objects/environments/default", Value(standIn, "oceanroot/setup/environment/@target"));
+        }
+
+        [Fact]
         public void HiddenVisibleAndSelectedFiltersChooseTheObjects()
         {
             var doc = SceneFixture.NewDocument();

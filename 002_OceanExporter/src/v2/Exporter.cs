@@ -2723,6 +2723,9 @@ namespace OceanExporter.v2 {
                 return;
             }
 
+            // The set is reset so the setup choice below only sees names exported in this run.
+            ExportedEnvironments = new HashSet<string>();
+
             // Current environment
             if (Configuration.Filter.CurrentEnvironment) {
                 var renderSettings = Document.RenderSettings;
@@ -2739,16 +2742,18 @@ namespace OceanExporter.v2 {
                 }
 
                 ExportRenderEnvironment(envWriter, target);
-                // In current mode ExportedEnvironments holds the one exported name, or may be
-                // empty if the environment was skipped, in which case First throws.
+                // In current mode ExportedEnvironments holds the one exported name; an unnamed
+                // environment is skipped, and the default one stands in for it.
+                if (ExportedEnvironments.Count == 0) {
+                    ExportDefaultEnvironment(envWriter);
+                }
+
                 SetupEnvironment = ExportedEnvironments.First();
             }
 
             // All environments
             else {
                 List<string> directEnv = new List<string>();
-                // The set is reset so the setup choice below only sees names exported in this run.
-                ExportedEnvironments = new HashSet<string>();
 
                 // Export oceanEnv via Ocean's data in document
                 foreach (var envElem in Storage.FindAllElements("environment", elem => !ExportedEnvironments.Contains(elem.GetAttribute("name")))) {
