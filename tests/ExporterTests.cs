@@ -47,6 +47,19 @@ namespace Ocean.Tests
         }
 
         [Fact]
+        public void ImportsGoToTheFirstActiveRulesFile()
+        {
+            var configuration = ExportConfigurationManager.AllXmlConfiguration.Clone();
+            configuration.Ruleset.ApplyRule(new ExportRule { Types = ExportType.Light, Format = ExportFormat.Xml, FileSuffix = "lights", Active = false });
+            configuration.Ruleset.Reverse();
+            var xml = SceneFixture.Load(SceneFixture.Export(SceneFixture.NewDocument(), configuration));
+            Assert.NotNull(xml.SelectSingleNode("oceanroot/setup"));
+
+            configuration.Ruleset.SetAllActive(false);
+            Assert.True(ExportFunctions.Export(SceneFixture.NewDocument(), Path.Combine(SceneFixture.Folder, "none.ocxml"), configuration));
+        }
+
+        [Fact]
         public void GeometryIsWrittenOnceAndPlacedByInstancesInLayerGroups()
         {
             var xml = ExportEverything();

@@ -271,14 +271,18 @@ namespace OceanExporter.v2 {
         /// </summary>
         private void AddImports() {
             // No exporting case
-            if (Configuration.Ruleset.Count == 0 || Stream != null) {
+            if (Configuration.Ruleset.AllInactive || Stream != null) {
                 return;
             }
 
-            // We will found the first xml exporting rule
+            // We will found the first active xml exporting rule; an inactive rule has no writer
             ExportRule found = null;
 
             foreach (var rule in Configuration.Ruleset) {
+                if (!rule.Active) {
+                    continue;
+                }
+
                 if (rule.Format == ExportFormat.Xml) {
                     found = rule;
                     break;
@@ -296,7 +300,7 @@ namespace OceanExporter.v2 {
             }
 
             if (found == null) {
-                found = Configuration.Ruleset[0];
+                found = Configuration.Ruleset.First(rule => rule.Active);
             }
 
             // Next we fill all paths exported.
