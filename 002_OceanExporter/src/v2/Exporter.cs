@@ -2339,9 +2339,9 @@ namespace OceanExporter.v2 {
                         if (type == "blend") {
                             float lam = linear * (subValues.Count - 1) - ind;
                             int nextInd = Math.Min(ind + 1, subValues.Count - 1);
-                            // Weighted mix between the two neighbours at the chosen position; a
-                            // weight of exactly 1 lands on the last index, which is its own next.
-                            value = subValues[ind] * lam + subValues[nextInd] * (1.0f - lam);
+                            // Weighted mix between the two neighbours at the chosen position, the
+                            // next one weighing lam; a weight of exactly 1 gives the last value.
+                            value = subValues[ind] * (1.0f - lam) + subValues[nextInd] * lam;
                         }
 
                         else {
