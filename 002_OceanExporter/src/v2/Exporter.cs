@@ -127,24 +127,28 @@ namespace OceanExporter.v2 {
         /// Order matters: geometry and layer export record material names through TargetMaterial,
         /// which ExportMaterials reads later; ExportEnvironments must run before ExportSetups
         /// because it sets SetupEnvironment; AddImports needs the writers still open, so Cleanup
-        /// must stay last.
+        /// must stay last, and it also runs when a step throws, so no file is left open.
         /// </summary>
         public void ExportAll() {
             // The scale converts model units to meters and is applied to every instance and camera
             // position, so it must be set before any export step runs.
             Scale = RhinoExtensions.Scale(Document.ModelUnitSystem);
-            InitializeWriters();
-            ExportGeometries();
-            ExportInstances();
-            ExportInstruments();
-            ExportLayerSets();
-            ExportLights();
-            ExportMaterials();
-            ExportEnvironments();
-            ExportEmbeddedImages();
-            ExportSetups();
-            AddImports();
-            Cleanup();
+            try {
+                InitializeWriters();
+                ExportGeometries();
+                ExportInstances();
+                ExportInstruments();
+                ExportLayerSets();
+                ExportLights();
+                ExportMaterials();
+                ExportEnvironments();
+                ExportEmbeddedImages();
+                ExportSetups();
+                AddImports();
+            }
+            finally {
+                Cleanup();
+            }
         }
 
 
