@@ -35,13 +35,14 @@ namespace OceanExporter.Commands
             var export = new Exporter { Document = doc, Configuration = configuration, Stream = stream };
             try
             {
-                // A failure is only logged; whatever was written to the stream before the
-                // exception is still copied to the clipboard and the command reports success.
+                // A failure is logged and ends the command, so the clipboard keeps its contents
+                // and the command reports failure.
                 export.ExportAll();
             }
             catch (Exception ex)
             {
                 Rhino.RhinoApp.WriteLine("Error when exporting to clipboard : " + ex.Message + "\n" + ex.StackTrace);
+                return Result.Failure;
             }
             var bytes = new byte[stream.Length];
             // The exporter leaves the position at the end, so it is rewound before reading the
