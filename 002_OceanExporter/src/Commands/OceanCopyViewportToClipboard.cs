@@ -49,13 +49,14 @@ namespace OceanExporter.Commands
             // export
             try
             {
-                // A failed export is only logged. Whatever was written to the stream before the
-                // failure is still copied to the clipboard, and the command still reports success.
+                // A failed export is logged and ends the command, so the clipboard keeps its
+                // contents and the command reports failure.
                 exporter.ExportAll();
             }
             catch(Exception e)
             {
                 RhinoApp.WriteLine($"Error when exporting to clipboard : {e.Message}\n{e.StackTrace}");
+                return Result.Failure;
             }
 
             // get streamed XML as UTF8
