@@ -575,8 +575,8 @@ namespace OceanExporter.v2 {
 
 		private GroupBox MakeSchemaSelectionGroup() {
 			SchemaList = new DropDown();
-			SchemaList.SelectedIndex = SchemaManager.Schemas.Count - 1;
 			SchemaList.Items.AddRange(SchemaManager.Schemas.Select(s => new ListItem() { Text = s.Version.ToPrettyString() }));
+			SchemaList.SelectedIndex = SchemaManager.Schemas.IndexOf(Configuration.Schema);
 
 			SchemaList.SelectedIndexChanged += (e, g) => {
 				if (BlockChanges) { return; }
