@@ -326,6 +326,7 @@ namespace OceanExporter.v2 {
 				Spacing = new Size(10, 2),
 				Rows = {
 					new TableRow("Instrument fixed gain", InstrumentFixedGain),
+					new TableRow("Prefer skylight", PreferSkylightCheckBox),
 					null,
 				}
 			};
