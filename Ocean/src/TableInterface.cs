@@ -141,21 +141,20 @@ namespace Ocean
         }
 
         /// <summary>
-        /// Stacks tables vertically. Despite their names, "rows" here holds the widest column count
-        /// and "columns" holds the total row count.
+        /// Stacks tables vertically: the rows add up and the widest table sets the columns.
         /// </summary>
         public static Table Concat(params Table[] tables)
         {
-            int columns = 0;
             int rows = 0;
+            int columns = 0;
             foreach (var table in tables)
             {
-                if (table.Columns > rows)
-                    rows = table.Columns;
-                columns = columns + table.Rows;
+                if (table.Columns > columns)
+                    columns = table.Columns;
+                rows = rows + table.Rows;
             }
             
-            Table concattable = new Table(columns, rows);
+            Table concattable = new Table(rows, columns);
             int i = 0;
             foreach (var table in tables)
             {
