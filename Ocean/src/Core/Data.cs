@@ -170,12 +170,12 @@ namespace Ocean.Core
         public static double BlackbodyEnergy( double temp, double wavelength )
         {
             double hc = Planck * LightSpeed;
-            // The name c1L5 aside, this is hc², the numerator factor before the 2.
-            double c1L5 = hc * LightSpeed;
+            // h c², the numerator factor before the 2.
+            double hcc = hc * LightSpeed;
 
             double wavelength5 = wavelength * wavelength * wavelength * wavelength * wavelength;
 
-           double num = 2d * c1L5 / wavelength5;
+           double num = 2d * hcc / wavelength5;
            double denom = Math.Exp( hc / ( wavelength * Boltzmann * temp ) ) - 1;
 
            return num / denom;
