@@ -312,19 +312,19 @@ namespace Ocean
         /// </summary>
         public static string GenerateNextName(string name)
         {
-            int bsi = name.LastIndexOf('(');
+            int openIndex = name.LastIndexOf('(');
 
-            // bsi > 0 rather than >= 0, so a name that starts with "(" such as "(2)" is treated as
-            // having no counter and becomes "(2)(1)".
-            if (bsi > 0)
+            // openIndex > 0 rather than >= 0, so a name that starts with "(" such as "(2)" is
+            // treated as having no counter and becomes "(2)(1)".
+            if (openIndex > 0)
             {
-                var asterisc = name.IndexOf(')', bsi);
+                var closeIndex = name.IndexOf(')', openIndex);
 
-                if (asterisc == name.Length - 1)
+                if (closeIndex == name.Length - 1)
                 {
                     int num = 0;
-                    if (int.TryParse(name.Substring(bsi + 1, asterisc - (bsi + 1)), out num))
-                        return name.Substring(0, bsi) + '(' + (num + 1).ToString() + ")";
+                    if (int.TryParse(name.Substring(openIndex + 1, closeIndex - (openIndex + 1)), out num))
+                        return name.Substring(0, openIndex) + '(' + (num + 1).ToString() + ")";
                 }
             }
 
@@ -920,9 +920,9 @@ namespace Ocean
                 var extends = new List<string>(); extends.Add(str);
                 if (ExtensionAliases.ContainsKey(str))
                 {
-                    foreach (var nowActualKey in ExtensionAliases[str])
+                    foreach (var alias in ExtensionAliases[str])
                     {
-                        extends.Add(nowActualKey);
+                        extends.Add(alias);
                     }
                 }
 
