@@ -196,9 +196,9 @@ namespace Ocean.Core
             float max = Single.MinValue;
             float avg = 0.0f;
 
-            foreach(var elem in (ies.candelas))
+            foreach(var elem in ies.candelas)
             {
-                foreach(var e2 in (elem))
+                foreach(var e2 in elem)
                 {
                     if (e2 < min) min = e2;
                     if (e2 > max) max = e2;
@@ -248,18 +248,18 @@ namespace Ocean.Core
                 {
                     // Tells which mirrored copy of the measured range this column belongs to.
                     // Example: with 3 angles, h = 4 gives copy 1 and index 1.
-                    int assumed_track = (int)(h / ies.horizontal_angles.Length);
+                    int copy_index = h / ies.horizontal_angles.Length;
 
-                    hindex = (int)(h % ies.horizontal_angles.Length);
+                    hindex = h % ies.horizontal_angles.Length;
 
                     hangle = ies.horizontal_angles[hindex];
 
                     if (ies.symmetry == IESSymmetry.Half &&
-                        (assumed_track % 2) == 1)
+                        (copy_index % 2) == 1)
                     {
                         // Odd copies run backwards, so each mirrored copy starts where the
                         // previous one ended.
-                        hindex = (int)(ies.horizontal_angles.Length - 1 - hindex);
+                        hindex = ies.horizontal_angles.Length - 1 - hindex;
 
                         if (ies.type == IESType.C)
                         {
@@ -272,25 +272,25 @@ namespace Ocean.Core
                     }
                     else if (ies.symmetry == IESSymmetry.Quarter)
                     {
-                        if ((assumed_track % 2) == 1)
+                        if ((copy_index % 2) == 1)
                         {
                             // flip the number
-                            hindex = (int)(ies.horizontal_angles.Length - 1 - hindex);
+                            hindex = ies.horizontal_angles.Length - 1 - hindex;
                         }
 
                         hangle = ies.horizontal_angles[hindex];
 
-                        if (assumed_track == 1)
+                        if (copy_index == 1)
                         {
                             hangle = 180.0f - hangle;
                         }
 
-                        if (assumed_track == 2)
+                        if (copy_index == 2)
                         {
                             hangle = 180.0f + hangle;
                         }
 
-                        if (assumed_track == 3)
+                        if (copy_index == 3)
                         {
                             hangle = 360.0f - hangle;
                         }
