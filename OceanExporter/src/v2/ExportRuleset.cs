@@ -112,15 +112,15 @@ namespace OceanExporter.v2
         {
             if (ruleElement is null || ruleElement.Name != "rule")
                 return null;
-            ExportRule config = new ExportRule();
-            config.FileSuffix = ruleElement.GetAttribute("suffix");
+            ExportRule rule = new ExportRule();
+            rule.FileSuffix = ruleElement.GetAttribute("suffix");
             // Failed parses are ignored. Types then stays at its default, Format falls back to the
             // enum's default value, and Active becomes false, because TryParse overwrites the out
             // field even when it fails.
-            Enum.TryParse(ruleElement.GetAttribute("types"), out config.Types);
-            Enum.TryParse(ruleElement.GetAttribute("format"), out config.Format);
-            bool.TryParse(ruleElement.GetAttribute("active"), out config.Active);
-            return config;
+            Enum.TryParse(ruleElement.GetAttribute("types"), out rule.Types);
+            Enum.TryParse(ruleElement.GetAttribute("format"), out rule.Format);
+            bool.TryParse(ruleElement.GetAttribute("active"), out rule.Active);
+            return rule;
         }
 
         public override string ToString()
@@ -250,13 +250,12 @@ namespace OceanExporter.v2
                 return null;
             // The argument is the parent of the ruleset element, not the ruleset element itself.
             // The method returns null when there is no ruleset child.
-            var ruleElement = configElement.SelectSingleNode("ruleset") as XmlElement;
-            if (ruleElement is null)
+            var rulesetElement = configElement.SelectSingleNode("ruleset") as XmlElement;
+            if (rulesetElement is null)
                 return null;
 
             ExportRuleset result = new ExportRuleset();
-            result.Clear();
-            foreach (XmlElement rule in ruleElement.SelectNodes("rule"))
+            foreach (XmlElement rule in rulesetElement.SelectNodes("rule"))
             {
                 ExportRule r = ExportRule.ParseXml(rule);
                 if (r != null)
