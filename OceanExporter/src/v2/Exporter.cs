@@ -505,8 +505,8 @@ namespace OceanExporter.v2 {
 
                     else {
                         foreach (var instance in instances) {
-                            var vmi = instance.Mesh;
-                            if (vmi != null) {
+                            var mesh = instance.Mesh;
+                            if (mesh != null) {
                                 int materialId = -1;
                                 if (indicesMat != null) {
                                     // For an object without sub-object materials, all its render
@@ -528,9 +528,9 @@ namespace OceanExporter.v2 {
                                     }
                                 }
 
-                                var vscount = vmi.Vertices.Count;
-                                positions.AddRange(vmi.Vertices.ToFloatArray());
-                                normals.AddRange(vmi.Normals.ToFloatArray());
+                                var vertexCount = mesh.Vertices.Count;
+                                positions.AddRange(mesh.Vertices.ToFloatArray());
+                                normals.AddRange(mesh.Normals.ToFloatArray());
 
                                 // Normals are padded with zeros or truncated so there are exactly
                                 // as many normal floats as position floats, keeping both arrays
@@ -543,7 +543,6 @@ namespace OceanExporter.v2 {
                                     normals.RemoveRange(positions.Count, normals.Count - positions.Count);
                                 }
 
-                                float[] uvsData = new float[0];
                                 var mappingChannels = obj.GetTextureChannels();
                                 // Uses the first mapping channel the object reports, or channel 1
                                 // when it reports none.
@@ -554,11 +553,10 @@ namespace OceanExporter.v2 {
                                 var texMapping = obj.HasTextureMapping() ? obj.GetTextureMapping(mappingChannel, out texturingTransform) : TextureMapping.CreateSurfaceParameterMapping();
 
                                 if (texMapping != null) {
-                                    vmi.SetTextureCoordinates(texMapping, texturingTransform, true);
+                                    mesh.SetTextureCoordinates(texMapping, texturingTransform, true);
                                 }
 
-                                uvsData = vmi.TextureCoordinates.ToFloatArray();
-                                uvs.AddRange(uvsData);
+                                uvs.AddRange(mesh.TextureCoordinates.ToFloatArray());
 
                                 // UVs are padded with zeros to two floats per vertex of all the
                                 // object's meshes so far. Example: 10 vertices and 14 UV floats
@@ -570,7 +568,7 @@ namespace OceanExporter.v2 {
 
                                 // After this conversion every face is a triangle, so the quad
                                 // branch below only applies to faces still reporting four corners.
-                                vmi.Faces.ConvertQuadsToTriangles();
+                                mesh.Faces.ConvertQuadsToTriangles();
 
                                 // The offset combines the vertices of earlier objects and of
                                 // earlier render meshes of this object. Example: earlier objects
@@ -579,11 +577,11 @@ namespace OceanExporter.v2 {
                                 var currentFaceOffset = vertices_count + subObjOffset;
                                 // Each triangle is stored as four ints: three vertex indices and
                                 // the material id ("vm" layout); a quad becomes two such groups.
-                                tris.AddRange(vmi.Faces.SelectMany(face => !face.IsTriangle
+                                tris.AddRange(mesh.Faces.SelectMany(face => !face.IsTriangle
                                     ? new[] {face.A + currentFaceOffset, face.B + currentFaceOffset, face.C + currentFaceOffset, materialId, face.A + currentFaceOffset, face.C + currentFaceOffset, face.D + currentFaceOffset, materialId}
                                     : new[] {face.A + currentFaceOffset, face.B + currentFaceOffset, face.C + currentFaceOffset, materialId}).ToArray());
 
-                                subObjOffset += vscount;
+                                subObjOffset += vertexCount;
                                 subObjIndex++;
                             }
                         }
@@ -1273,7 +1271,7 @@ namespace OceanExporter.v2 {
                 // The 35mm lens length is for a 24 mm short side. It is converted to meters, then
                 // scaled from that side to the sensor's short side. Example: 50 mm lens, aspect
                 // 1.5, sensor 0.036: 0.05 * 0.036 / (0.024 * 1.5) = 0.05.
-                writer.AddParameter("prm", "focallength", (float)info.Camera35mmLensLength * (float)0.001 * sensor_width / ((float)0.024 * (float)Math.Max(info.FrustumAspect, 1)));
+                writer.AddParameter("prm", "focallength", (float)info.Camera35mmLensLength * 0.001f * sensor_width / (0.024f * (float)Math.Max(info.FrustumAspect, 1)));
                 writer.AddParameter("prm", "focusdistance", (float)(info.TargetPoint - info.CameraLocation).Length * (float)Scale);
             }
 
@@ -1334,8 +1332,8 @@ namespace OceanExporter.v2 {
                         var viewportInfo = new Dictionary<string, float>();
                         int height = oceanViewport.Height;
                         int width = oceanViewport.Width;
-                        viewportInfo.Add("height", (height));
-                        viewportInfo.Add("width", (width));
+                        viewportInfo.Add("height", height);
+                        viewportInfo.Add("width", width);
                         float sensorWidth = (float)oceanViewport.Sensor_width;
                         viewportInfo.Add("sensor_width", sensorWidth);
 
@@ -1350,14 +1348,14 @@ namespace OceanExporter.v2 {
                     // Collect parameters
                     int width;
                     int height;
-                    float sensorWidth = (float)(0.024);
+                    float sensorWidth = 0.024f;
                     string suffix;
 
                     // Misses information search in ocean's storage
                     if (oceanNamedViewports.ContainsKey(view.Name)) {
                         width = (int)oceanNamedViewports[view.Name]["width"];
                         height = (int)oceanNamedViewports[view.Name]["height"];
-                        sensorWidth = (float)oceanNamedViewports[view.Name]["sensor_width"];
+                        sensorWidth = oceanNamedViewports[view.Name]["sensor_width"];
                         suffix = OceanViewportPrefix;
                     }
 
@@ -1894,7 +1892,6 @@ namespace OceanExporter.v2 {
                 XmlElement bulkSdf = null;
                 XmlElement emitterNode = null;
                 XmlElement normalNode = null;
-                XmlElement alphaNode = null;
                 XmlElement bsdfTop = null;
 
                 // Creation of the emitter node
@@ -2064,7 +2061,7 @@ namespace OceanExporter.v2 {
                         // An alpha map blends a null bsdf with the real one; the real one is
                         // renamed so the blend node can take the name bsdf.
                         bsdfTop.SetAttribute("name", "bsdf2");
-                        var border0 = schema.CreateNode(document, "bsdf", "null", "bsdf1");
+                        var nullBsdf = schema.CreateNode(document, "bsdf", "null", "bsdf1");
 
                         result = schema.CreateNode(document, new NodeCreationInfo
                         {
@@ -2075,7 +2072,7 @@ namespace OceanExporter.v2 {
                                 {"blend", alphaTex}
                             },
                             ListChildren = {
-                                border0, bsdfTop
+                                nullBsdf, bsdfTop
                             }
                         });
                     }
@@ -2602,8 +2599,6 @@ namespace OceanExporter.v2 {
                 // environment; if simulation fails, the element keeps only its name.
                 var simu = environment.SimulateEnvironment(true);
                 if (simu != null) {
-                    var backgroundColor = simu.BackgroundColor;
-
                     writer.AddAttribute("type", "uniform");
                     writer.PushElement("spectrum");
                     writer.AddAttribute("type", "rgb");
