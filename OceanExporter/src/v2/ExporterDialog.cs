@@ -545,10 +545,9 @@ namespace OceanExporter.v2 {
 						// The row checkbox handlers are suppressed by BlockChanges, so the rules
 						// are applied explicitly here.
 						e2.Item3.Checked = AllElementsCheckbox.Checked.Value;
-						var tmpTypeIndex = typeIndex++;
 						Configuration.Ruleset.ApplyRule(new ExportRule() {
 							Active = AllElementsCheckbox.Checked.Value,
-							Types = (ExportType)(1 << tmpTypeIndex),
+							Types = (ExportType)(1 << typeIndex++),
 							FileSuffix = e2.Item1.Text,
 							Format = (ExportFormat)e2.Item2.SelectedIndex,
 						});
