@@ -29,9 +29,6 @@ namespace Ocean.IO
                 Encoding = new UTF8Encoding(),
             };
             Writer = XmlWriter.Create(output, settings);
-            // XmlWriter.Create copies the settings, so changing them after creation has no effect
-            // on the writer.
-            settings.IndentChars = "\t";
             Writer.WriteStartDocument();
             Writer.WriteStartElement(rootname);
             if(attriblist != null) {
