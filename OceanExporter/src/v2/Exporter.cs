@@ -374,9 +374,9 @@ namespace OceanExporter.v2 {
 
             // A lone sphere is written as an analytic sphere and gets no mesh data; its position
             // is supplied by the instance transform in RegisterInstances.
-            var instancable = objs.Count() == 1 && RhinoUtil.IsSphere(first);
+            var loneSphere = objs.Count() == 1 && RhinoUtil.IsSphere(first);
 
-            if (instancable) {
+            if (loneSphere) {
                 writer.AddAttribute("type", "sphere");
                 writer.AddAttribute("radius", (float) RhinoUtil.GetSphere(first).Radius);
             }
@@ -457,7 +457,7 @@ namespace OceanExporter.v2 {
                 }
             }
 
-            if (!instancable) {
+            if (!loneSphere) {
                 // Passes the original enumerable, which is enumerated again here; objs was only a
                 // snapshot used for counting.
                 ExportMesh(writer, objects, objectsComponentsToMatIndex);
